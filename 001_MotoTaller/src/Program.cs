@@ -61,7 +61,7 @@ app.MapPost("/api/admin/operators",(HttpContext ctx,JsonElement request)=>{
 });
 app.MapPost("/api/admin/pair",(HttpContext ctx,JsonElement request)=>{
     if(!IsLoopback(ctx))return Results.StatusCode(403);
-    try{var code=audit.Pair(request.GetProperty("operatorId").GetString()??"",request.GetProperty("name").GetString()??"");return Results.Ok(new { ok=true,deviceToken=code.DeviceToken,pairingCode=code.PairingCode});}
+    try{var code=audit.Pair(request.GetProperty("operatorId").GetString()??"",request.GetProperty("name").GetString()??"");return Results.Ok(new { ok=true,deviceToken=code.Token,pairingCode=code.Token});}
     catch(ArgumentException ex){return Results.BadRequest(new { ok=false,message=ex.Message});}
 });
 app.MapPost("/api/auth/login",(HttpContext ctx,JsonElement request)=>{
@@ -104,6 +104,7 @@ app.MapPost("/api/query",(HttpContext ctx,JsonElement request)=>{
         if(!activeSessions.TryGetValue(ctx.Request.Headers["X-Session-Token"].ToString(),out var session)||session.Expiry<=DateTimeOffset.UtcNow||session.Operator!=identity.op||session.Device!=identity.device)return Results.Unauthorized();
     }
     if(!isAdmin)try{audit.TouchDevice(identity.device);}catch(Microsoft.Data.Sqlite.SqliteException){}
+    if(writes.Contains(action)&&!LocalLicenseGuard.AllowMutations())return Results.Json(new{ok=false,message="Licencia vencida: solo consulta."},statusCode:403);
     if(action=="desktopStatus")return Results.Ok(new { ok=true, open=Process.GetProcessesByName("MotoTaller.Cliente").Any(p=>p.MainWindowHandle!=IntPtr.Zero) });
     // Payments from phones are refused regardless of role, so only the loopback admin can record
     // them.

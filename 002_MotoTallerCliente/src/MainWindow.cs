@@ -53,7 +53,7 @@ public sealed class MainWindow:Form{
  // The server starts only if the saved IP and prefix still match a current network candidate. It
  // starts off the UI thread, and failures are appended to lan-start-errors.txt beside the config
  // file. If that log write fails too, the error is dropped.
- Shown+=delegate{var info=NetworkSetup.Read();if(info!=null && NetworkSetup.Candidates().Any(x=>x.ip==info.Ip&&x.prefix==info.Prefix))Task.Run(()=>{try{NetworkSetup.StartServer(info);}catch(Exception ex){try{Directory.CreateDirectory(Path.GetDirectoryName(NetworkSetup.ConfigFile)!);File.AppendAllText(Path.Combine(Path.GetDirectoryName(NetworkSetup.ConfigFile)!,"lan-start-errors.txt"),DateTime.Now.ToString("O")+" "+ex.Message+Environment.NewLine);}catch{}}});};
+ Shown+=delegate{var info=NetworkSetup.Read();if(info!=null && NetworkSetup.Candidates().Any(x=>x.Ip==info.Ip&&x.Prefix==info.Prefix))Task.Run(()=>{try{NetworkSetup.StartServer(info);}catch(Exception ex){try{Directory.CreateDirectory(Path.GetDirectoryName(NetworkSetup.ConfigFile)!);File.AppendAllText(Path.Combine(Path.GetDirectoryName(NetworkSetup.ConfigFile)!,"lan-start-errors.txt"),DateTime.Now.ToString("O")+" "+ex.Message+Environment.NewLine);}catch{}}});};
  // The WebView2 user data folder must exist before the environment is created.
  Load+=async delegate{try{var userData=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SistemaTallerCliente","WebView2");Directory.CreateDirectory(userData);var env=await CoreWebView2Environment.CreateAsync(null,userData);await web.EnsureCoreWebView2Async(env);web.CoreWebView2.Settings.IsWebMessageEnabled=true;
  // This fires on every navigation, not only the first, so Ready and StartupFailed can be raised
@@ -63,7 +63,7 @@ public sealed class MainWindow:Form{
  // not missed.
  web.CoreWebView2.WebMessageReceived+=(s,e)=>{try{using var doc=JsonDocument.Parse(e.WebMessageAsJson);var root=doc.RootElement;string action=root.GetProperty("action").GetString()!;
   // Only devices that are both paired and recent are returned.
-  if(action=="getConnectedDevices"){var devices=new AuditStore().ListDevices().Where(v=>v.paired&&v.recent).Select(v=>new{name=v.name,platform=v.platform,paired=v.paired,recent=v.recent,status=v.status}).ToArray();web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new{devices}));return;}
+  if(action=="getConnectedDevices"){var devices=new AuditStore().ListDevices().Where(v=>v.Active&&v.Online).Select(v=>new{name=v.Device,paired=v.Active,recent=v.Online,status=v.Status}).ToArray();web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new{devices}));return;}
   if(action=="getGalsalixLicenseStatus"){web.CoreWebView2.PostWebMessageAsJson(GalsalixLicense.StatusJson());return;}
   if(action=="refreshGalsalixLicense"){BeginInvoke(new Action(async()=>{await GalsalixLicense.RefreshAsync();if(!IsDisposed&&web.CoreWebView2!=null){web.CoreWebView2.PostWebMessageAsJson(GalsalixLicense.StatusJson());}}));return;}
   if(action=="getWindowsUpdateStatus"){web.CoreWebView2.PostWebMessageAsJson(DesktopUpdate.StatusJson());return;}

@@ -99,7 +99,7 @@ public sealed class OperatorAdminForm : Form {
         });
         toggle.Click+=(_,_)=>Run(()=>{ var id=SelectedId(operators); var op=store.ListOperators().First(x=>x.Id==id); store.SetOperatorActive(id,!op.Active); RefreshPermissionSelector(); });
         setPassword.Click+=(_,_)=>Run(()=>SetPasswordDialog(SelectedId(operators)));
-        pair.Click+=(_,_)=>Run(()=>{var settings=NetworkSetup.Read()??throw new InvalidOperationException("Primero ve a Celulares y tabletas > Configurar red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de la PC no encontrado."); if(!NetworkSetup.Candidates().Any(x=>x.Address==settings.Ip))throw new InvalidOperationException("La dirección de la PC cambió. Configura la red otra vez."); var selectedOperator=SelectedId(operators); var pairing=store.Pair(selectedOperator,deviceName.Text); PairingQrDialog.Show(this,settings.Ip,5188,pairing.Token,NetworkSetup.PublicFingerprint(cert)); deviceName.Clear();});
+        pair.Click+=(_,_)=>Run(()=>{var settings=NetworkSetup.Read()??throw new InvalidOperationException("Primero ve a Celulares y tabletas > Configurar red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de la PC no encontrado."); if(!NetworkSetup.Candidates().Any(x=>x.Ip==settings.Ip))throw new InvalidOperationException("La dirección de la PC cambió. Configura la red otra vez."); var selectedOperator=SelectedId(operators); var pairing=store.Pair(selectedOperator,deviceName.Text); PairingQrDialog.Show(this,settings.Ip,5188,pairing.Token,NetworkSetup.PublicFingerprint(cert)); deviceName.Clear();});
         revoke.Click+=(_,_)=>Run(()=>{ var id=SelectedId(devices); var device=store.ListDevices().First(x=>x.Id==id); store.SetDeviceActive(id,!device.Active); });
         rotate.Click+=(_,_)=>Run(()=>{var id=SelectedId(devices); if(MessageBox.Show(this,"Se generará un nuevo QR y el código anterior dejará de funcionar. ¿Continuar?","Renovar vinculación",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return; var settings=NetworkSetup.Read()??throw new InvalidOperationException("Configura primero la red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de PC no encontrado."); var token=store.RotateDeviceToken(id); PairingQrDialog.Show(this,settings.Ip,5188,token,NetworkSetup.PublicFingerprint(cert));});
         refreshAudit.Click+=(_,_)=>RefreshData(); refreshDevices.Click+=(_,_)=>RefreshData();
@@ -136,8 +136,8 @@ public sealed class OperatorAdminForm : Form {
     void Run(Action action){try{action();RefreshData();}catch(Exception exception){MessageBox.Show(this,exception.Message,"Administración",MessageBoxButtons.OK,MessageBoxIcon.Warning);}}
     void RefreshData(){
         operators.DataSource=store.ListOperators().Select(x=>new{Id=x.Id,Nombre=x.Name,Rol=x.Role,Estado=x.Active}).ToList();
-        devices.DataSource=store.ListDevices().Select(x=>new{Id=x.Id,Dispositivo=x.Name,Usuario=x.OperatorName,Activo=x.Active,Conexión=x.Connected?"En línea":"Sin conexión",Creado=x.CreatedAt}).ToList();
-        events.DataSource=store.ListAudit(200).Select(x=>new{Fecha=x.CreatedAt,Usuario=x.OperatorName,Dispositivo=x.DeviceName,Evento=x.Action,Resultado=x.Result}).ToList();
+        devices.DataSource=store.ListDevices().Select(x=>new{Id=x.Id,Dispositivo=x.Device,Usuario=x.Operator,Activo=x.Active,Conexión=x.Online?"En línea":"Sin conexión",ÚltimaActividad=x.Status}).ToList();
+        events.DataSource=store.ListAudit(200).Select(x=>new{Fecha=x.Date,Usuario=x.Operator,Dispositivo=x.Device,Evento=x.Action,Resultado=x.Result}).ToList();
     }    sealed record PermissionUserEntry(string Id, string Name, string Role, bool Active) {
         public string NameDisplay=>Name+" ("+Role+")"+(Active?"":" - inactivo");
     }

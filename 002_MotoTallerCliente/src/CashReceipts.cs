@@ -38,20 +38,20 @@ public static class CashReceipts
         try
         {
             using var payments = JsonDocument.Parse(db.Execute("{\"action\":\"listPayments\"}"));
-            var payment = payments.RootElement.GetProperty("paymentsList")
-                .EnumerateArray().FirstOrDefault(x => x.GetProperty("id").GetString() == paymentId);
+            var payment = payments.RootElement.GetProperty("data")
+                .EnumerateArray().FirstOrDefault(x => x.GetProperty("Id").GetString() == paymentId);
             // FirstOrDefault on JsonElement yields a default element whose ValueKind is Undefined
             // when no id matches.
             if (payment.ValueKind == JsonValueKind.Undefined) throw new ArgumentException("Selecciona un pago registrado.");
-            var orderId = payment.GetProperty("orderId").GetString() ?? "";
+            var orderId = payment.GetProperty("OrderId").GetString() ?? "";
             using var orders = JsonDocument.Parse(db.Execute("{\"action\":\"listOrders\"}"));
-            var order = orders.RootElement.GetProperty("ordersList")
-                .EnumerateArray().FirstOrDefault(x => x.GetProperty("id").GetString() == orderId);
+            var order = orders.RootElement.GetProperty("data")
+                .EnumerateArray().FirstOrDefault(x => x.GetProperty("Id").GetString() == orderId);
             // A missing order still prints the receipt, with blank customer and motorcycle fields.
             var customer = order.ValueKind == JsonValueKind.Undefined
-                ? "" : order.GetProperty("customer").GetString() ?? "";
+                ? "" : order.GetProperty("Owner").GetString() ?? "";
             var motorcycle = order.ValueKind == JsonValueKind.Undefined
-                ? "" : order.GetProperty("motorcycle").GetString() ?? "";
+                ? "" : order.GetProperty("Motorcycle").GetString() ?? "";
             int rollMm;
             // Printer setup is asked only after both lookups succeed, so a bad payment id never
             // opens the dialog.
@@ -66,12 +66,12 @@ public static class CashReceipts
                 "-----------------------------",
                 "Pago: " + paymentId[..8].ToUpperInvariant(),
                 "Orden: " + orderId[..8].ToUpperInvariant(),
-                "Fecha: " + payment.GetProperty("date").GetString()?.Replace('T', ' ')[..16],
+                "Fecha: " + payment.GetProperty("Date").GetString()?.Replace('T', ' ')[..16],
                 "Cliente: " + customer,
                 "Motocicleta: " + motorcycle,
-                "Forma de pago: " + payment.GetProperty("method").GetString(),
+                "Forma de pago: " + payment.GetProperty("Method").GetString(),
                 "-----------------------------",
-                "TOTAL: " + Money(payment.GetProperty("amountCents").GetInt64()),
+                "TOTAL: " + Money(payment.GetProperty("Amount").GetInt64()),
                 "-----------------------------",
                 "Este comprobante acredita el pago",
                 "registrado, no es factura fiscal."
@@ -96,7 +96,7 @@ public static class CashReceipts
                 return;
             }
             using var history = JsonDocument.Parse(db.Execute("{\"action\":\"cashHistory\"}"));
-            var session = history.RootElement.GetProperty("sessions")
+            var session = history.RootElement.GetProperty("rows")
                 .EnumerateArray().FirstOrDefault(x => x.GetProperty("id").GetString() == sessionId);
             if (session.ValueKind == JsonValueKind.Undefined)
                 throw new ArgumentException("Selecciona un corte existente.");
@@ -117,10 +117,10 @@ public static class CashReceipts
                 "Cierre: " + session.GetProperty("closed").GetString()?.Replace('T', ' ')[..16],
                 "-----------------------------",
                 "Fondo inicial: " + Money(session.GetProperty("openingCents").GetInt64()),
-                "Cobros efectivo: " + Money(session.GetProperty("paymentsCents").GetInt64()),
+                "Cobros efectivo: " + Money(session.GetProperty("cashSalesCents").GetInt64()),
                 "Egresos: " + Money(session.GetProperty("expensesCents").GetInt64()),
                 "Esperado: " + Money(session.GetProperty("expectedCents").GetInt64()),
-                "Contado: " + Money(session.GetProperty("actualCents").GetInt64()),
+                "Contado: " + Money(session.GetProperty("closingCents").GetInt64()),
                 "Diferencia: " + Money(session.GetProperty("differenceCents").GetInt64()),
                 "-----------------------------",
                 "Responsable:",

@@ -12,12 +12,12 @@ public static class RepairReceipt
             using var orders = JsonDocument.Parse(db.Execute("{\"action\":\"listOrders\"}"));
             // Default(JsonElement) has ValueKind Undefined, which the next line uses to detect a
             // missing order.
-            var order = orders.RootElement.GetProperty("ordersList").EnumerateArray().FirstOrDefault(x => x.GetProperty("id").GetString() == orderId);
+            var order = orders.RootElement.GetProperty("data").EnumerateArray().FirstOrDefault(x => x.GetProperty("Id").GetString() == orderId);
             if (order.ValueKind == JsonValueKind.Undefined) throw new ArgumentException("Selecciona una orden válida.");
             using var costs = JsonDocument.Parse(db.Execute("{\"action\":\"listOrderCosts\"}"));
             // May be Undefined when no cost row exists; Money is only called after the check at
             // the cost block.
-            var cost = costs.RootElement.GetProperty("costsList").EnumerateArray().FirstOrDefault(x => x.GetProperty("orderId").GetString() == orderId);
+            var cost = costs.RootElement.GetProperty("data").EnumerateArray().FirstOrDefault(x => x.GetProperty("OrderId").GetString() == orderId);
             using var detailDocument = JsonDocument.Parse(db.Execute(JsonSerializer.Serialize(new { action = "getOrderLifecycle", orderId })));
             var detail = detailDocument.RootElement;
             string Value(string key) => detail.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString()! : "";
@@ -26,7 +26,7 @@ public static class RepairReceipt
             string Money(string key) => "$" + (cost.GetProperty(key).GetInt64() / 100m).ToString("N2");
             // A delivery receipt requires a recorded delivery time; the check runs before the
             // printer dialog so nothing is shown.
-            if (delivery && string.IsNullOrWhiteSpace(Value("deliveredAt"))) throw new ArgumentException("Confirma primero la entrega en el expediente de la orden. El comprobante de salida requiere nombre del receptor y saldo liquidado.");
+            if (delivery && string.IsNullOrWhiteSpace(Value("deliveryAt"))) throw new ArgumentException("Confirma primero la entrega en el expediente de la orden. El comprobante de salida requiere nombre del receptor y saldo liquidado.");
             using var options = new ThermalSetupForm();
             if (options.ShowDialog(owner) != DialogResult.OK) return;
             using var document = new PrintDocument { DocumentName = delivery ? "Comprobante de entrega" : "Comprobante de recepción" };
@@ -43,11 +43,11 @@ public static class RepairReceipt
                 WorkshopLogo.BusinessName(db),
                 delivery ? "COMPROBANTE ENTREGA" : "ORDEN DE RECEPCION",
                 "------------------------", "Orden: " + orderId[..8].ToUpperInvariant(), "Fecha: " + DateTime.Now.ToString("dd/MM/yyyy HH:mm"),
-                "Cliente: " + order.GetProperty("customer").GetString(), "Moto: " + order.GetProperty("motorcycle").GetString(), "Estado: " + order.GetProperty("status").GetString(),
-                "------------------------", "Trabajo solicitado:", order.GetProperty("description").GetString() ?? "", "------------------------"
+                "Cliente: " + order.GetProperty("Owner").GetString(), "Moto: " + order.GetProperty("Motorcycle").GetString(), "Estado: " + order.GetProperty("Status").GetString(),
+                "------------------------", "Trabajo solicitado:", order.GetProperty("Description").GetString() ?? "", "------------------------"
             };
             // Intake fields are printed only when an intake was recorded.
-            if (detail.TryGetProperty("hasIntake", out var hasIntake) && hasIntake.GetBoolean())
+            if (detail.TryGetProperty("found", out var hasIntake) && hasIntake.GetBoolean())
             {
                 // The mileage property must exist or GetProperty throws; only a numeric value is
                 // printed.
@@ -57,7 +57,7 @@ public static class RepairReceipt
                 lines.Add("------------------------");
             }
             // Delivery receipts without a cost row fall through to the workshop signature block.
-            if (delivery && cost.ValueKind != JsonValueKind.Undefined) lines.AddRange(new[]{"Refacciones: " + Money("partsCents"),"Mano de obra: " + Money("laborCents"),"TOTAL: " + Money("totalCents"),"Pagado: " + Money("paidCents"),"SALDO: " + Money("balanceCents"), "------------------------", "Recibi conforme:", "________________________", "Firma del cliente"});
+            if (delivery && cost.ValueKind != JsonValueKind.Undefined) lines.AddRange(new[]{"Refacciones: " + Money("PartsCost"),"Mano de obra: " + Money("Labor"),"TOTAL: " + Money("OrderCost"),"Pagado: " + Money("Paid"),"SALDO: " + Money("Balance"), "------------------------", "Recibi conforme:", "________________________", "Firma del cliente"});
             else lines.AddRange(new[]{"Recibe el taller:","________________________","Firma de recepción"});
             lines.Add("Conserve este comprobante"); lines.Add("");
             ThermalReceiptLayout.Preview(owner, document, lines, width);

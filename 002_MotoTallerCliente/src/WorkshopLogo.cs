@@ -16,10 +16,10 @@ public static class WorkshopLogo
             // Any failure to run, parse or walk the settings reply is swallowed so the fixed
             // fallback name is used instead.
             using var d = JsonDocument.Parse(db.Execute("""{"action":"listSettings"}"""));
-            foreach (var r in d.RootElement.GetProperty("settingsList").EnumerateArray())
-                if (r.GetProperty("key").GetString() == "workshopName")
+            foreach (var r in d.RootElement.GetProperty("data").EnumerateArray())
+                if (r.GetProperty("Key").GetString() == "workshopName")
                 {
-                    var v = r.GetProperty("value").GetString() ?? "";
+                    var v = r.GetProperty("Value").GetString() ?? "";
                     // A blank or whitespace-only name is skipped and the search goes on with later
                     // rows.
                     if (!string.IsNullOrWhiteSpace(v)) return v;

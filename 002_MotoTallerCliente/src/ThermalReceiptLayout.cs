@@ -40,7 +40,12 @@ public static class ThermalReceiptLayout
             string l = lines[i];
             widths.Add((l, i == 0 || l.StartsWith("TOTAL:", StringComparison.OrdinalIgnoreCase) || l.StartsWith("SALDO:", StringComparison.OrdinalIgnoreCase)));
         }
-        using (var g = document.PrinterSettings.CreateMeasurementGraphics())
+        // Mono does not implement CreateMeasurementGraphics; a 100-dpi bitmap measures in the same
+        // hundredths of an inch.
+        using var probe = new Bitmap(1, 1);
+        probe.SetResolution(100, 100);
+        Graphics Measurement() { try { return document.PrinterSettings.CreateMeasurementGraphics(); } catch (NotImplementedException) { return Graphics.FromImage(probe); } }
+        using (var g = Measurement())
         {
             // Must step y exactly as the PrintPage handler does; if the two drift apart, the paper
             // length will not fit the printed content.

@@ -22,9 +22,13 @@ public sealed class Desktop : IDisposable
     public readonly bool WifiOnboardingShown;
     readonly Thread ui;
 
+    public const string AdminPassword = "clave-admin-2026";
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+
     public Desktop()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         ui = new Thread(() => typeof(MainWindow).Assembly.EntryPoint!.Invoke(null, [new string[0]])) { IsBackground = true };
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
@@ -52,21 +56,82 @@ public sealed class Desktop : IDisposable
     /// <summary>A form the program opened (a dialog or message box), found by its title.</summary>
     public Form? Dialog(string title, int seconds = 20) => WaitFor(() => Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == title && f.Visible)), seconds);
 
+    static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    public Form Expect(string title, int seconds = 30) => Dialog(title, seconds) ?? throw new Xunit.Sdk.XunitException("No dialog titled " + title);
+
+    /// <summary>Answers the dialog with that title on the UI thread, as a person would.</summary>
+    public void On(string title, Action<Form> answer)
+    {
+        var form = Expect(title);
+        Ui(() => { answer(form); return 0; });
+    }
+
+    public static void Press(Form form, string text) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+
+    public static void Type(Form form, params string[] texts)
+    {
+        var boxes = All(form).OfType<TextBox>().Where(b => b.Visible).ToList();
+        for (var i = 0; i < Math.Min(texts.Length, boxes.Count); i++) boxes[i].Text = texts[i];
+    }
+
+    public static void Accept(Form form) => ((Button)form.AcceptButton).PerformClick();
+
+    /// <summary>The administrator gate, first set up or verified with the same password.</summary>
+    public void Admin()
+    {
+        var gate = WaitFor(() => Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text is "Acceso de administrador" or "Crear contraseña del administrador"))) ?? throw new Xunit.Sdk.XunitException("No administrator gate");
+        Ui(() => { Type(gate, AdminPassword, AdminPassword); Accept(gate); return 0; });
+    }
+
+    /// <summary>Types a full path into the open or save dialog with that title and accepts it.</summary>
+    public void PickFile(string title, string path) => On(title, f => { All(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path; Accept(f); });
+
+    /// <summary>Closes what an earlier job left open, so each job starts at the main window.</summary>
+    public void CloseDialogs()
+    {
+        while (Ui(() => Application.OpenForms.Cast<Form>().LastOrDefault(f => f != Main && f.Visible && f.Modal)) is { } open)
+        {
+            Ui(() => { open.Close(); return 0; });
+            Thread.Sleep(200);
+        }
+    }
+
+    public void Dismiss(string title) => On(title, f => f.Close());
+
+    /// <summary>Answers the thermal printer setup with the CUPS-PDF queue and returns the text of the PDF it printed.</summary>
+    public string Print(Action start, int rollIndex = 0)
+    {
+        var folder = Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "PDF");
+        var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
+        start();
+        On("Configurar impresión térmica", f => { var combos = All(f).OfType<ComboBox>().ToList(); combos[0].SelectedItem = "Termica"; combos[1].SelectedIndex = rollIndex; Press(f, "Vista previa"); });
+        var pdf = WaitFor(() => Directory.Exists(folder) ? Directory.GetFiles(folder).Except(before).FirstOrDefault() : null, 60) ?? throw new Xunit.Sdk.XunitException("Nothing printed");
+        return WaitFor(() => { Thread.Sleep(500); var text = PdfText(pdf); return text.Trim().Length > 0 ? text : null; }) ?? "";
+    }
+
+    public static string PdfText(string pdf)
+    {
+        using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", "\"" + pdf + "\" -") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        var text = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return text;
+    }
+
     public string[] Replies => Ui(() => ((TextBox)Main.Controls.OfType<WebView2>().Single().Controls["replies"]).Lines.Where(l => l.Length > 0).ToArray());
 
-    /// <summary>Types the page's JSON into the stand-in, presses its button and returns the reply it logged.</summary>
+    /// <summary>
+    /// Types the page's JSON into the stand-in, presses its button and returns the reply it logged;
+    /// an action that opens a dialog first (the dialog still open) gives no reply here.
+    /// </summary>
     public JsonElement Send(object message)
     {
         var json = message as string ?? JsonSerializer.Serialize(message);
-        var reply = Ui(() =>
-        {
-            var web = Main.Controls.OfType<WebView2>().Single();
-            var log = (TextBox)web.Controls["replies"];
-            var before = log.Lines.Length;
-            web.Controls["message"].Text = json;
-            ((Button)web.Controls["send"]).PerformClick();
-            return log.Lines.Length > before ? log.Lines.Last(l => l.Length > 0) : null;
-        });
+        var web = Ui(() => Main.Controls.OfType<WebView2>().Single());
+        var log = (TextBox)web.Controls["replies"];
+        var before = Ui(() => { web.Controls["message"].Text = json; return log.Lines.Length; });
+        Main.BeginInvoke(new Action(() => ((Button)web.Controls["send"]).PerformClick()));
+        var reply = Ui(() => log.Lines.Length > before ? log.Lines.Last(l => l.Length > 0) : null);
         return JsonDocument.Parse(reply ?? "null").RootElement.Clone();
     }
 

@@ -4,8 +4,11 @@ namespace MotoTaller.Cliente.Tests;
 
 /// <summary>The database jobs the page runs, each through MainWindow's message handler.</summary>
 [Collection("desktop")]
-public sealed class PageJobsTests(Desktop desktop)
+public sealed class PageJobsTests
 {
+    readonly Desktop desktop;
+    public PageJobsTests(Desktop desktop) { this.desktop = desktop; desktop.CloseDialogs(); }
+
     static bool Ok(JsonElement reply) => reply.ValueKind == JsonValueKind.Object && reply.GetProperty("ok").GetBoolean();
     static IEnumerable<JsonElement> Rows(JsonElement reply, string key = "data") => reply.GetProperty(key).EnumerateArray();
 

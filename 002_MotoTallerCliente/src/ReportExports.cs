@@ -36,7 +36,7 @@ public static class ReportExports
     public static void WritePdf(string file,WorkshopReportData data)
     {
         var lines=new List<string>{$"REPORTE DEL TALLER {data.From:yyyy-MM-dd} a {data.To:yyyy-MM-dd}",$"Órdenes: {data.Orders.Count}   Total: {Money(data.Orders.Sum(o=>o.TotalCents))}   Pagado: {Money(data.Orders.Sum(o=>o.PaidCents))}",""};
-        foreach(var o in data.Orders){lines.Add($"{Local(o.CreatedAt)}  {o.Status,-13} {Cut(o.Customer,30),-30} {Cut(o.Motorcycle,40)}");lines.Add($"    {Cut(o.Description,60),-60} Total {Money(o.TotalCents),12} Pagado {Money(o.PaidCents),12} Saldo {Money(o.BalanceCents),12}");}
+        foreach(var o in data.Orders){lines.Add($"{Local(o.CreatedAt)}  {o.Status,-13} {Cut(o.Customer,30),-30} {Cut(o.Motorcycle,40)}");lines.Add($"    {Cut(o.Description,40),-40} Total {Money(o.TotalCents),12} Pagado {Money(o.PaidCents),12} Saldo {Money(o.BalanceCents),12}");}
         SimplePdf.Write(file,lines);
     }
     static string Cut(string text,int max)=>text.Length<=max?text:text.Substring(0,max);

@@ -37,7 +37,12 @@ public static class NetworkSetup
             // Only interfaces that are up and of Ethernet or Wi-Fi type are offered.
             if(n.OperationalStatus!=OperationalStatus.Up||(n.NetworkInterfaceType!=NetworkInterfaceType.Ethernet&&n.NetworkInterfaceType!=NetworkInterfaceType.Wireless80211))continue;
             foreach(var a in n.GetIPProperties().UnicastAddresses)
-                if(PrivateIp(a.Address)&&a.PrefixLength is>0 and<=30)result.Add((n.Name,a.Address.ToString(),a.PrefixLength));
+            {
+                if(!PrivateIp(a.Address))continue;
+                // Mono does not implement PrefixLength; the prefix is the count of bits set in the mask.
+                var prefix=a.IPv4Mask.GetAddressBytes().Sum(b=>Convert.ToString(b,2).Count(c=>c=='1'));
+                if(prefix is>0 and<=30)result.Add((n.Name,a.Address.ToString(),prefix));
+            }
         }
         return result;
     }
@@ -150,7 +155,7 @@ New-NetFirewallRule -Name $rule -DisplayName 'MotoTaller - acceso LAN HTTPS' -En
             var text=client.GetStringAsync($"https://{settings.Ip}:{Port}/api/health").GetAwaiter().GetResult();
             using var doc=JsonDocument.Parse(text);
             return doc.RootElement.TryGetProperty("ok",out var ok)&&ok.GetBoolean()&&
-                doc.RootElement.TryGetProperty("service",out var s)&&s.GetString()=="MotoTaller LAN"&&
+                doc.RootElement.TryGetProperty("app",out var s)&&s.GetString()=="MotoTaller LAN"&&
                 doc.RootElement.TryGetProperty("mode",out var mode)&&mode.GetString()=="lan-enabled";
         }
         catch{return false;}

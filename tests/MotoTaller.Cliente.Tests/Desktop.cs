@@ -64,10 +64,30 @@ public sealed class Desktop : IDisposable
     public void On(string title, Action<Form> answer)
     {
         var form = Expect(title);
-        Ui(() => { answer(form); return 0; });
+        Act(() => answer(form));
     }
 
-    public static void Press(Form form, string text) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+    /// <summary>Runs on the UI thread and waits for the clicks it posted to start.</summary>
+    public void Act(Action action)
+    {
+        Ui(() => { action(); return 0; });
+        Ui(() => 0);
+    }
+
+    /// <summary>Clicks as a person does: the click runs after this call returns, so a dialog it opens does not block the caller.</summary>
+    public static void Press(Form form, string text) => Click(All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text));
+
+    static void Click(Button button)
+    {
+        Reveal(button);
+        button.BeginInvoke(new Action(button.PerformClick));
+    }
+
+    /// <summary>Opens the tab a control stands on, as a person does before using it.</summary>
+    public static void Reveal(Control control)
+    {
+        for (Control? c = control; c != null; c = c.Parent) if (c is TabPage page && page.Parent is TabControl tabs) tabs.SelectedTab = page;
+    }
 
     public static void Type(Form form, params string[] texts)
     {
@@ -75,13 +95,13 @@ public sealed class Desktop : IDisposable
         for (var i = 0; i < Math.Min(texts.Length, boxes.Count); i++) boxes[i].Text = texts[i];
     }
 
-    public static void Accept(Form form) => ((Button)form.AcceptButton).PerformClick();
+    public static void Accept(Form form) => Click((Button)form.AcceptButton);
 
     /// <summary>The administrator gate, first set up or verified with the same password.</summary>
     public void Admin()
     {
         var gate = WaitFor(() => Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text is "Acceso de administrador" or "Crear contraseña del administrador"))) ?? throw new Xunit.Sdk.XunitException("No administrator gate");
-        Ui(() => { Type(gate, AdminPassword, AdminPassword); Accept(gate); return 0; });
+        Act(() => { Type(gate, AdminPassword, AdminPassword); Accept(gate); });
     }
 
     /// <summary>Types a full path into the open or save dialog with that title and accepts it.</summary>

@@ -58,12 +58,12 @@ public sealed class Desktop : IDisposable
 
     static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-    public Form Expect(string title, int seconds = 30) => Dialog(title, seconds) ?? throw new Xunit.Sdk.XunitException("No dialog titled " + title);
+    public Form Expect(string title, int seconds = 30) => Dialog(title, seconds) ?? throw new Xunit.Sdk.XunitException("No dialog titled " + title + "; open: " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.Text).ToArray())));
 
     /// <summary>Answers the dialog with that title on the UI thread, as a person would.</summary>
-    public void On(string title, Action<Form> answer)
+    public void On(string title, Action<Form> answer, int seconds = 30)
     {
-        var form = Expect(title);
+        var form = Expect(title, seconds);
         Act(() => answer(form));
     }
 
@@ -117,7 +117,7 @@ public sealed class Desktop : IDisposable
         }
     }
 
-    public void Dismiss(string title) => On(title, f => f.Close());
+    public void Dismiss(string title, int seconds = 30) => On(title, f => f.Close(), seconds);
 
     /// <summary>Answers the thermal printer setup with the CUPS-PDF queue and returns the text of the PDF it printed.</summary>
     public string Print(Action start, int rollIndex = 0)

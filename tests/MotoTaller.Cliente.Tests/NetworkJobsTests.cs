@@ -135,7 +135,8 @@ public sealed class NetworkJobsTests : IDisposable
             Assert.Contains($"mtd0 — {Address}/24", Find<ComboBox>(f, _ => true).Items.Cast<string>());
             Desktop.Press(f, "Preparar esta computadora y conectar celulares");
         });
-        desktop.Dismiss("Conexión de celulares");
+        // A 3072-bit key and the server's first start take their time on a slow machine.
+        desktop.Dismiss("Conexión de celulares", 120);
         desktop.Dismiss("Red local y conexión con celulares");
         var settings = NetworkSetup.Read()!;
         Assert.Equal(Address, settings.Ip);

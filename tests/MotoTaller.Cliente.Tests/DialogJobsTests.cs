@@ -181,6 +181,26 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
+    public void InventoryFilesWithRepeatedCodesOrAnotherFormatAreRefusedBeforeAnyQuestion()
+    {
+        var before = desktop.Send(new { action = "listParts" }).GetProperty("data").GetRawText();
+        foreach (var content in new object[]
+        {
+            new { format = "GALSALIX-INVENTORY-1", products = new[] { new { sku = "AB-1", name = "Cadena", stock = 1L, costCents = 1L, priceCents = 2L }, new { sku = "ab-1 ", name = "Cadena", stock = 1L, costCents = 1L, priceCents = 2L } } },
+            new { format = "OTRO-FORMATO", products = new[] { new { sku = "AB-1", name = "Cadena", stock = 1L, costCents = 1L, priceCents = 2L } } },
+        })
+        {
+            var file = Temp("malo.bmlinventory");
+            File.WriteAllText(file, JsonSerializer.Serialize(content));
+            desktop.Send(new { action = "restoreInventoryOnly" });
+            desktop.Admin();
+            desktop.PickFile("Restaurar solo inventario GALSALIX", file);
+            desktop.On("Restaurar inventario", f => { Assert.DoesNotContain(f.Controls.OfType<Button>(), b => b.Text.Replace("&", "") == "Yes"); f.Close(); });
+        }
+        Assert.Equal(before, desktop.Send(new { action = "listParts" }).GetProperty("data").GetRawText());
+    }
+
+    [Fact]
     public void D18_WorkshopLogoIsImportedShownAndRemoved()
     {
         var png = Temp("logo.png");

@@ -89,7 +89,7 @@ public sealed class NetworkJobsTests : IDisposable
         desktop.On("Vinculación por QR", f =>
         {
             var image = (Bitmap)Find<PictureBox>(f, _ => true).Image;
-            text = new ZXing.BarcodeReader().Decode(image).Text;
+            text = new ZXing.BarcodeReader { Options = { PureBarcode = true } }.Decode(image).Text;
             Desktop.Press(f, "Cerrar");
         });
         return JsonDocument.Parse(text).RootElement.Clone();

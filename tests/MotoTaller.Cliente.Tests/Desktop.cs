@@ -58,7 +58,7 @@ public sealed class Desktop : IDisposable
 
     static IEnumerable<Control> All(Control control) => control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-    public Form Expect(string title, int seconds = 30) => Dialog(title, seconds) ?? throw new Xunit.Sdk.XunitException("No dialog titled " + title + "; open: " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.Text).ToArray())));
+    public Form Expect(string title, int seconds = 30) => Dialog(title, seconds) ?? throw new Xunit.Sdk.XunitException("No dialog titled " + title + "; open: " + string.Join(", ", Ui(() => Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.Text + " " + f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)?.GetValue(f)).ToArray())));
 
     /// <summary>Answers the dialog with that title on the UI thread, as a person would.</summary>
     public void On(string title, Action<Form> answer, int seconds = 30)

@@ -23,26 +23,38 @@ public sealed class CertificateRequest(string subjectName, RSA key, HashAlgorith
     public X509Certificate2 CreateSelfSigned(DateTimeOffset notBefore, DateTimeOffset notAfter)
     {
         if (padding != RSASignaturePadding.Pkcs1) throw new CryptographicException("Only PKCS#1 signatures are made here.");
-        // Mono's RSA.Create(int) ignores the size and gives a 1024-bit key, which TLS refuses: such
-        // a key is replaced by one of the 3072 bits NetworkSetup asks for.
-        var keys = key.KeySize >= 2048 ? DotNetUtilities.GetRsaKeyPair(key) : NewKeys(3072);
-        var name = new X509Name(subjectName);
-        var generator = new X509V3CertificateGenerator();
-        generator.SetSerialNumber(new BigInteger(1, RandomNumberGenerator.GetBytes(16)));
-        generator.SetIssuerDN(name);
-        generator.SetSubjectDN(name);
-        generator.SetNotBefore(notBefore.UtcDateTime);
-        generator.SetNotAfter(notAfter.UtcDateTime);
-        generator.SetPublicKey(keys.Public);
-        foreach (var extension in CertificateExtensions)
+        for (var attempt = 1; ; attempt++)
         {
-            // Mono encodes the extensions it builds with their value still wrapped in an OCTET STRING.
-            var value = Asn1Object.FromByteArray(extension.RawData);
-            if (value is Asn1OctetString wrapped) value = Asn1Object.FromByteArray(wrapped.GetOctets());
-            generator.AddExtension(extension.Oid.Value, extension.Critical, value);
+            // Mono's RSA.Create(int) ignores the size and gives a 1024-bit key, which TLS refuses:
+            // such a key is replaced by one of the 3072 bits NetworkSetup asks for.
+            var keys = key.KeySize >= 2048 ? DotNetUtilities.GetRsaKeyPair(key) : NewKeys(3072);
+            var name = new X509Name(subjectName);
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(1, RandomNumberGenerator.GetBytes(16)));
+            generator.SetIssuerDN(name);
+            generator.SetSubjectDN(name);
+            generator.SetNotBefore(notBefore.UtcDateTime);
+            generator.SetNotAfter(notAfter.UtcDateTime);
+            generator.SetPublicKey(keys.Public);
+            foreach (var extension in CertificateExtensions)
+            {
+                // Mono encodes the extensions it builds with their value still wrapped in an OCTET STRING.
+                var value = Asn1Object.FromByteArray(extension.RawData);
+                if (value is Asn1OctetString wrapped) value = Asn1Object.FromByteArray(wrapped.GetOctets());
+                generator.AddExtension(extension.Oid.Value, extension.Critical, value);
+            }
+            var certificate = generator.Generate(new Asn1SignatureFactory(hashAlgorithm.Name + "WITHRSA", keys.Private));
+            var made = new X509Certificate2(X509Store.Pkcs12(certificate, keys.Private), "", X509KeyStorageFlags.Exportable);
+            // Mono's own PFX export drops some private keys (seen, always the same keys), and
+            // NetworkSetup stores the certificate through that export: such a key is made again.
+            if (key.KeySize >= 2048 || attempt == 10 || KeepsKey(made)) return made;
         }
-        var certificate = generator.Generate(new Asn1SignatureFactory(hashAlgorithm.Name + "WITHRSA", keys.Private));
-        return new X509Certificate2(X509Store.Pkcs12(certificate, keys.Private), "", X509KeyStorageFlags.Exportable);
+    }
+
+    static bool KeepsKey(X509Certificate2 certificate)
+    {
+        try { return new X509Certificate2(certificate.Export(X509ContentType.Pfx, "check"), "check", X509KeyStorageFlags.Exportable).HasPrivateKey; }
+        catch (CryptographicException) { return false; }
     }
 
     static Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair NewKeys(int bits)

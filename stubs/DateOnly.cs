@@ -21,7 +21,6 @@ public readonly struct DateOnly : IFormattable
     public static bool operator <(DateOnly left, DateOnly right) => left.date < right.date;
     public static bool operator >(DateOnly left, DateOnly right) => left.date > right.date;
     public string ToString(string? format, IFormatProvider? formatProvider) => date.ToString(format ?? "d", formatProvider);
-    public override string ToString() => date.ToString("d");
 }
 
 public readonly struct TimeOnly

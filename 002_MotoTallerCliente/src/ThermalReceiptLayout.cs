@@ -95,6 +95,10 @@ public static class ThermalReceiptLayout
                 g.DrawImage(logo, new RectangleF(left, y, logoWidth, logoHeight));
                 y += logoHeight + logoReserve;
             }
+            // Mono draws a printer's text in points (1/72 inch) while shapes, images and measures
+            // stay in hundredths of an inch, as on Windows: the text is scaled back to hundredths.
+            if (Type.GetType("Mono.Runtime") != null)
+                g.ScaleTransform(.72f, .72f);
             foreach (var row in widths)
             {
                 string l = row.Text;

@@ -93,6 +93,7 @@ public sealed class DialogJobsTests
         Assert.Contains("Taller Impreso", intake);
         Assert.Contains("ORDEN DE RECEPCION", intake);
         Assert.Contains("Cliente Ticket", intake);
+        Assert.Contains("Conserve este comprobante", intake);
 
         desktop.Send(new { action = "addLabor", orderId = order, description = "Frenos", amountCents = 30000 });
         desktop.Send(new { action = "addPayment", orderId = order, amountCents = 30000, method = "TRANSFERENCIA" });
@@ -111,7 +112,9 @@ public sealed class DialogJobsTests
         desktop.Send(new { action = "closeCash", actualCents = 10000 });
         Assert.Contains("CORTE DE CAJA", desktop.Print(() => { desktop.Send(new { action = "printCashCut", sessionId = session }); desktop.Admin(); }));
 
-        Assert.Contains("PRUEBA DE IMPRESION", desktop.Print(() => desktop.Send(new { action = "configureThermalPrinter" }), 1));
+        var test = desktop.Print(() => desktop.Send(new { action = "configureThermalPrinter" }), 1);
+        Assert.Contains("PRUEBA DE IMPRESION", test);
+        Assert.Contains("Fin de prueba", test);
         desktop.Send(new { action = "configureThermalPrinter" });
         desktop.On("Configurar impresión térmica", f => { Assert.Equal(["Termica", "60 mm"], f.Controls.OfType<ComboBox>().Select(c => c.SelectedItem?.ToString()).ToArray()); f.Close(); });
     }

@@ -11,7 +11,9 @@ internal static class PairingQrDialog{
     var payload=JsonSerializer.Serialize(new{v=1,server=$"https://{ip}:{port}",pairingToken=token,certificateSha256=fingerprint});
     // ECC level Q keeps the code readable if part of it is damaged or glared.
     using var generator=new QRCodeGenerator();using var data=generator.CreateQrCode(payload,QRCodeGenerator.ECCLevel.Q);
-    using var png=new PngByteQRCode(data);using var ms=new System.IO.MemoryStream(png.GetGraphic(8));using var bitmap=new Bitmap(ms);
+    // Five pixels a module keep the whole code with its quiet zone (about 81 modules at most) inside
+    // the picture area, about 440 pixels high.
+    using var png=new PngByteQRCode(data);using var ms=new System.IO.MemoryStream(png.GetGraphic(5));using var bitmap=new Bitmap(ms);
     using var dialog=new Form{Text="Vinculación por QR",Width=580,Height=665,StartPosition=FormStartPosition.CenterParent,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false};
     var instructions=new Label{Dock=DockStyle.Top,Height=80,TextAlign=System.Drawing.ContentAlignment.MiddleCenter,Text="Abre MotoTaller Cliente en el celular y pulsa Escanear QR.\nNo necesitas escribir dirección ni clave de dispositivo."};
     // The image is copied because bitmap and its stream are disposed when Show returns; the copy

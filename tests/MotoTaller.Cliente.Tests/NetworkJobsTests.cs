@@ -88,8 +88,11 @@ public sealed class NetworkJobsTests : IDisposable
         string text = "";
         desktop.On("Vinculación por QR", f =>
         {
-            var image = (Bitmap)Find<PictureBox>(f, _ => true).Image;
-            text = new ZXing.BarcodeReader { Options = { PureBarcode = true } }.Decode(image).Text;
+            // What the dialog shows, not the bitmap behind it: a code cut off on screen fails here.
+            var picture = Find<PictureBox>(f, _ => true);
+            using var shown = new Bitmap(picture.Width, picture.Height);
+            picture.DrawToBitmap(shown, new Rectangle(Point.Empty, picture.Size));
+            text = new ZXing.BarcodeReader { Options = { PureBarcode = true } }.Decode(shown)?.Text ?? "no code on screen";
             Desktop.Press(f, "Cerrar");
         });
         return JsonDocument.Parse(text).RootElement.Clone();

@@ -114,7 +114,7 @@ public sealed class OperatorAdminForm : Form {
         foreach(var grid in new[]{operators,devices,events}) StyleGrid(grid);
         foreach(var grid in tabs.TabPages.Cast<TabPage>().SelectMany(p=>p.Controls.OfType<DataGridView>()).Except([operators,devices,events])) StyleGrid(grid);
         foreach(TabPage page in tabs.TabPages) {
-            foreach(FlowLayoutPanel panel in page.Controls.OfType<FlowLayoutPanel>()) {panel.BackColor=Color.White;panel.Padding=new Padding(10,9,10,8);panel.Height=page.Text=="Permisos individuales"?128:70; panel.WrapContents=true;}
+            foreach(FlowLayoutPanel panel in page.Controls.OfType<FlowLayoutPanel>()) {panel.BackColor=Color.White;panel.Padding=new Padding(10,9,10,8);panel.Height=128; panel.WrapContents=true;}
             foreach(Button button in page.Controls.OfType<Button>()) StyleButton(button);
             foreach(FlowLayoutPanel panel in page.Controls.OfType<FlowLayoutPanel>()) foreach(Button button in panel.Controls.OfType<Button>()) StyleButton(button);
             foreach(TextBox text in page.Controls.OfType<FlowLayoutPanel>().SelectMany(p=>p.Controls.OfType<TextBox>())) {text.Font=new Font("Segoe UI",10);text.BorderStyle=BorderStyle.FixedSingle;text.Height=35;}

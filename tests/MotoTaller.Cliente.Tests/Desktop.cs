@@ -80,6 +80,8 @@ public sealed class Desktop : IDisposable
     static void Click(Button button)
     {
         Reveal(button);
+        // A person can only press what is shown: the whole button within its parent's visible area.
+        if (!button.Parent!.ClientRectangle.Contains(button.Bounds)) throw new Xunit.Sdk.XunitException(button.Text + " lies outside what its panel shows: " + button.Bounds + " in " + button.Parent.ClientRectangle);
         button.BeginInvoke(new Action(button.PerformClick));
     }
 

@@ -86,7 +86,7 @@ public sealed class OperatorAdminForm : Form {
             var removed=permissionsStore.ResetAllToRoleDefaults();
             RefreshPermissions();
             MessageBox.Show(this,$"Permisos restablecidos. Excepciones eliminadas: {removed}.","Permisos"); });
-        create.Click+=(_,_)=>Run(()=>{
+        create.Click+=(_,_)=>Run(()=>{ if(!AdminGate.Authorize(this))return;
             var password=newPassword.Text;
             if(string.IsNullOrWhiteSpace(name.Text))throw new ArgumentException("Escribe el nombre del usuario.");
             if(password.Length<10)throw new ArgumentException("La contraseña debe tener al menos 10 caracteres.");
@@ -97,11 +97,11 @@ public sealed class OperatorAdminForm : Form {
             name.Clear();newPassword.Clear();confirmPassword.Clear();RefreshPermissionSelector();
             MessageBox.Show(this,"Usuario y contraseña guardados correctamente.","Usuarios");
         });
-        toggle.Click+=(_,_)=>Run(()=>{ var id=SelectedId(operators); var op=store.ListOperators().First(x=>x.Id==id); store.SetOperatorActive(id,!op.Active); RefreshPermissionSelector(); });
-        setPassword.Click+=(_,_)=>Run(()=>SetPasswordDialog(SelectedId(operators)));
-        pair.Click+=(_,_)=>Run(()=>{var settings=NetworkSetup.Read()??throw new InvalidOperationException("Primero ve a Celulares y tabletas > Configurar red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de la PC no encontrado."); if(!NetworkSetup.Candidates().Any(x=>x.Ip==settings.Ip))throw new InvalidOperationException("La dirección de la PC cambió. Configura la red otra vez."); var selectedOperator=SelectedId(operators); var pairing=store.Pair(selectedOperator,deviceName.Text); PairingQrDialog.Show(this,settings.Ip,5188,pairing.Token,NetworkSetup.PublicFingerprint(cert)); deviceName.Clear();});
-        revoke.Click+=(_,_)=>Run(()=>{ var id=SelectedId(devices); var device=store.ListDevices().First(x=>x.Id==id); store.SetDeviceActive(id,!device.Active); });
-        rotate.Click+=(_,_)=>Run(()=>{var id=SelectedId(devices); if(MessageBox.Show(this,"Se generará un nuevo QR y el código anterior dejará de funcionar. ¿Continuar?","Renovar vinculación",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return; var settings=NetworkSetup.Read()??throw new InvalidOperationException("Configura primero la red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de PC no encontrado."); var token=store.RotateDeviceToken(id); PairingQrDialog.Show(this,settings.Ip,5188,token,NetworkSetup.PublicFingerprint(cert));});
+        toggle.Click+=(_,_)=>Run(()=>{ if(!AdminGate.Authorize(this))return; var id=SelectedId(operators); var op=store.ListOperators().First(x=>x.Id==id); store.SetOperatorActive(id,!op.Active); RefreshPermissionSelector(); });
+        setPassword.Click+=(_,_)=>Run(()=>{ if(!AdminGate.Authorize(this))return; SetPasswordDialog(SelectedId(operators)); });
+        pair.Click+=(_,_)=>Run(()=>{if(!AdminGate.Authorize(this))return; var settings=NetworkSetup.Read()??throw new InvalidOperationException("Primero ve a Celulares y tabletas > Configurar red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de la PC no encontrado."); if(!NetworkSetup.Candidates().Any(x=>x.Ip==settings.Ip))throw new InvalidOperationException("La dirección de la PC cambió. Configura la red otra vez."); var selectedOperator=SelectedId(operators); var pairing=store.Pair(selectedOperator,deviceName.Text); PairingQrDialog.Show(this,settings.Ip,5188,pairing.Token,NetworkSetup.PublicFingerprint(cert)); deviceName.Clear();});
+        revoke.Click+=(_,_)=>Run(()=>{ if(!AdminGate.Authorize(this))return; var id=SelectedId(devices); var device=store.ListDevices().First(x=>x.Id==id); store.SetDeviceActive(id,!device.Active); });
+        rotate.Click+=(_,_)=>Run(()=>{if(!AdminGate.Authorize(this))return; var id=SelectedId(devices); if(MessageBox.Show(this,"Se generará un nuevo QR y el código anterior dejará de funcionar. ¿Continuar?","Renovar vinculación",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return; var settings=NetworkSetup.Read()??throw new InvalidOperationException("Configura primero la red de este equipo."); var cert=NetworkSetup.Certificate(settings.Thumbprint)??throw new InvalidOperationException("Certificado de PC no encontrado."); var token=store.RotateDeviceToken(id); PairingQrDialog.Show(this,settings.Ip,5188,token,NetworkSetup.PublicFingerprint(cert));});
         refreshAudit.Click+=(_,_)=>RefreshData(); refreshDevices.Click+=(_,_)=>RefreshData();
         ApplyWorkshopTheme(tabs);
         RefreshData();

@@ -175,14 +175,23 @@ public sealed class NetworkJobsTests : IDisposable
                 Box(form, "Confirmar contraseña").Text = "clave-luis-2026";
                 Desktop.Press(form, "Crear usuario");
             });
+            desktop.Admin();
             desktop.Dismiss("Usuarios");
         }
         CreateUser("Mecánico Luis", "EMPLOYEE");
         var luis = store.ListOperators().Single(o => o.Name == "Mecánico Luis").Id;
+        // Without the administrator password nothing changes.
         desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Mecánico Luis"); Desktop.Press(form, "Activar / desactivar seleccionado"); });
-        Assert.False(store.ListOperators().Single(o => o.Id == luis).Active);
+        desktop.Dismiss("Acceso de administrador");
+        Assert.True(store.ListOperators().Single(o => o.Id == luis).Active);
         desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Mecánico Luis"); Desktop.Press(form, "Activar / desactivar seleccionado"); });
+        desktop.Admin();
+        Assert.NotNull(Desktop.WaitFor(() => store.ListOperators().Single(o => o.Id == luis).Active ? null : "", 5));
+        desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Mecánico Luis"); Desktop.Press(form, "Activar / desactivar seleccionado"); });
+        desktop.Admin();
+        Assert.NotNull(Desktop.WaitFor(() => store.ListOperators().Single(o => o.Id == luis).Active ? "" : null, 5));
         desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Mecánico Luis"); Desktop.Press(form, "Asignar contraseña"); });
+        desktop.Admin();
         desktop.On("Asignar contraseña al usuario", f => { Desktop.Type(f, "nueva-clave-luis", "nueva-clave-luis"); Desktop.Accept(f); });
         desktop.Dismiss("Usuarios");
 
@@ -210,6 +219,7 @@ public sealed class NetworkJobsTests : IDisposable
 
         // Pairing: the QR lets the phone log in and read.
         desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Mecánico Luis"); Box(form, "Nombre del celular o tablet").Text = "Celular de Luis"; Desktop.Press(form, "Mostrar QR para vincular celular"); });
+        desktop.Admin();
         var qr = ScanQr();
         using var phone = Phone(qr);
         var token = qr.GetProperty("pairingToken").GetString()!;
@@ -242,6 +252,8 @@ public sealed class NetworkJobsTests : IDisposable
 
         // Revoking the device refuses its next call and drops it from the connected list.
         desktop.Act(() => { Select(Grid(form, "Conexión"), "Dispositivo", "Celular de Luis"); Desktop.Press(form, "Activar / revocar dispositivo"); });
+        desktop.Admin();
+        Assert.NotNull(Desktop.WaitFor(() => store.ListDevices().Single(d => d.Device == "Celular de Luis").Active ? null : "", 5));
         Assert.Equal(HttpStatusCode.Unauthorized, Post(phone, "/api/query", new { action = "listCustomers" }, token, session, out _));
         desktop.Act(form.Close);
         Assert.DoesNotContain("Celular de Luis", Connected());
@@ -249,7 +261,10 @@ public sealed class NetworkJobsTests : IDisposable
 
         // A renewed QR: the old token is refused, the new one works.
         desktop.Act(() => { Select(Grid(form, "Conexión"), "Dispositivo", "Celular de Luis"); Desktop.Press(form, "Activar / revocar dispositivo"); });
+        desktop.Admin();
+        Assert.NotNull(Desktop.WaitFor(() => store.ListDevices().Single(d => d.Device == "Celular de Luis").Active ? "" : null, 5));
         desktop.Act(() => { Select(Grid(form, "Conexión"), "Dispositivo", "Celular de Luis"); Desktop.Press(form, "Generar nuevo QR para dispositivo seleccionado"); });
+        desktop.Admin();
         desktop.On("Renovar vinculación", f => Desktop.Press(f, "Yes"));
         var renewed = ScanQr().GetProperty("pairingToken").GetString()!;
         Assert.Equal(HttpStatusCode.Unauthorized, Post(phone, "/api/auth/login", new { password = "nueva-clave-luis" }, token, null, out _));

@@ -212,6 +212,12 @@ public sealed class AuditStore
         using var connection = Open(); using var command = connection.CreateCommand();
         command.CommandText = "UPDATE operators SET active=$active WHERE id=$id";
         command.Parameters.AddWithValue("$active", active ? 1 : 0); command.Parameters.AddWithValue("$id", id);
+        if (!active)
+        {
+            command.CommandText = "SELECT COUNT(*) FROM operators WHERE id=$id AND role='ADMIN' AND active=1 AND (SELECT COUNT(*) FROM operators WHERE role='ADMIN' AND active=1)<=1";
+            if (Convert.ToInt32(command.ExecuteScalar()) > 0) throw new InvalidOperationException("Debe quedar al menos un administrador activo.");
+            command.CommandText = "UPDATE operators SET active=$active WHERE id=$id";
+        }
         var result = command.ExecuteNonQuery() > 0;
         if (result) Log(null, null, active ? "OPERATOR_ENABLE" : "OPERATOR_DISABLE", "operator", id, "Local administration", "SUCCESS");
         return result;

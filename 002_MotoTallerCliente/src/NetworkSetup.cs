@@ -186,13 +186,15 @@ New-NetFirewallRule -Name $rule -DisplayName 'MotoTaller - acceso LAN HTTPS' -En
         psi.Environment["MOTOTALLER_TLS_THUMBPRINT"]=info.Thumbprint;
         using var p=Process.Start(psi)??throw new InvalidOperationException("No se pudo iniciar el servidor.");
         // There are up to 28 attempts with a 350 ms pause between them, plus up to 2 s per health
-        // request. An early exit of the process fails at once instead of waiting out the loop.
+        // request. An early exit of the process fails at once instead of waiting out the loop; a
+        // server still unhealthy after the last attempt is stopped so it does not hold the port.
         for(var i=0;i<28;i++)
         {
             if(p.HasExited)throw new InvalidOperationException("El servidor LAN terminó inesperadamente.");
             if(ServerHealthy(info))return "Servidor HTTPS validado en https://"+info.Ip+":"+Port;
             Thread.Sleep(350);
         }
+        if(!p.HasExited)p.Kill();
         throw new InvalidOperationException("El servidor no respondió con el certificado HTTPS esperado.");
     }
 }
@@ -235,22 +237,25 @@ public sealed class NetworkSetupForm:Form
             "Sin configurar en esta computadora.":
             $"Configuración guardada: https://{existing.Ip}:{NetworkSetup.Port}\n"+
             "Para cambiar de computadora, ejecuta esta opción en el equipo nuevo.";
-        apply.Click+=(_,_)=>
+        // The firewall wait and the server start run off the UI thread; the form stays open
+        // until they end.
+        var running=false;FormClosing+=(_,e)=>e.Cancel|=running;
+        apply.Click+=async(_,_)=>
         {
             try
             {
                 // The button stays disabled while setup runs, and the finally block re-enables it
                 // on both success and failure.
-                apply.Enabled=false;
+                apply.Enabled=false;running=true;
                 if(interfaces.SelectedIndex<0)throw new InvalidOperationException("Selecciona la red local.");
                 var selected=candidates[interfaces.SelectedIndex];
                 NetworkSetup.Configure(selected.Ip,selected.Prefix);
-                if(!NetworkSetup.InstallFirewall(selected.Ip,selected.Prefix))
+                if(!await Task.Factory.StartNew(()=>NetworkSetup.InstallFirewall(selected.Ip,selected.Prefix),TaskCreationOptions.LongRunning))
                     throw new InvalidOperationException("Windows no confirmó la regla del firewall.");
                 // Configure has just written the file, so Read is expected to return the new
                 // settings here.
                 var info=NetworkSetup.Read()!;
-                status.Text="Red y certificado preparados.\n"+NetworkSetup.StartServer(info)+
+                status.Text="Red y certificado preparados.\n"+await Task.Factory.StartNew(()=>NetworkSetup.StartServer(info),TaskCreationOptions.LongRunning)+
                     "\nAhora abre Usuarios y dispositivos para generar el QR del celular.";
                 MessageBox.Show(this,status.Text,"Conexión de celulares",MessageBoxButtons.OK,MessageBoxIcon.Information);
             }
@@ -258,7 +263,7 @@ public sealed class NetworkSetupForm:Form
             {
                 MessageBox.Show(this,ex.Message,"Configuración de red",MessageBoxButtons.OK,MessageBoxIcon.Warning);
             }
-            finally{apply.Enabled=true;}
+            finally{apply.Enabled=true;running=false;}
         };
     }
 }

@@ -133,14 +133,19 @@ public sealed class NetworkJobsTests : IDisposable
         EnterNamespace();
         desktop.Send(new { action = "openNetworkSettings" });
         desktop.Admin();
-        desktop.On("Red local y conexión con celulares", f =>
+        var network = desktop.Expect("Red local y conexión con celulares");
+        var prepare = desktop.Ui(() => Find<Button>(network, b => b.Text.StartsWith("Preparar")));
+        desktop.Act(() =>
         {
-            Assert.Contains($"mtd0 — {Address}/24", Find<ComboBox>(f, _ => true).Items.Cast<string>());
-            Desktop.Press(f, "Preparar esta computadora y conectar celulares");
+            Assert.Contains($"mtd0 — {Address}/24", Find<ComboBox>(network, _ => true).Items.Cast<string>());
+            Desktop.Press(network, prepare.Text);
         });
+        // The window answers while the server starts; the result comes once it is up.
+        Assert.Null(desktop.Dialog("Conexión de celulares", 0));
         // A 3072-bit key and the server's first start take their time on a slow machine.
         desktop.Dismiss("Conexión de celulares", 120);
-        desktop.Dismiss("Red local y conexión con celulares");
+        Desktop.WaitFor(() => desktop.Ui(() => prepare.Enabled), 5);
+        desktop.Act(network.Close);
         var settings = NetworkSetup.Read()!;
         Assert.Equal(Address, settings.Ip);
 

@@ -7,8 +7,8 @@ namespace MotoTaller.Cliente;
 public static class ThermalReceiptLayout
 {
     /// <summary>
-    /// Lays out receipt lines on a roll of width rollMm and prints them at once, sizing the page
-    /// height to the measured content so the receipt is one continuous page.
+    /// Lays out receipt lines on a roll of width rollMm and shows them in a print preview, sizing
+    /// the page height to the measured content so the receipt is one continuous page.
     /// </summary>
     public static void Preview(IWin32Window owner, PrintDocument document, IReadOnlyList<string> lines, int rollMm)
     {
@@ -97,7 +97,8 @@ public static class ThermalReceiptLayout
             }
             // Mono draws a printer's text in points (1/72 inch) while shapes, images and measures
             // stay in hundredths of an inch, as on Windows: the text is scaled back to hundredths.
-            if (Type.GetType("Mono.Runtime") != null)
+            // Its preview draws text in hundredths already.
+            if (Type.GetType("Mono.Runtime") != null && !document.PrintController.IsPreview)
                 g.ScaleTransform(.72f, .72f);
             foreach (var row in widths)
             {
@@ -116,8 +117,9 @@ public static class ThermalReceiptLayout
             }
             e.HasMorePages = false;
         };
-        // StandardPrintController prints without showing the progress dialog.
+        // StandardPrintController prints from the preview without showing the progress dialog.
         document.PrintController = new StandardPrintController();
-        document.Print();
+        using var preview = new PrintPreviewDialog { Document = document, Text = document.DocumentName, Width = 520, Height = 760 };
+        preview.ShowDialog(owner);
     }
 }

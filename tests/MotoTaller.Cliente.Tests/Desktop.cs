@@ -128,8 +128,13 @@ public sealed class Desktop : IDisposable
         var before = Directory.Exists(folder) ? Directory.GetFiles(folder) : [];
         start();
         On("Configurar impresión térmica", f => { var combos = All(f).OfType<ComboBox>().ToList(); combos[0].SelectedItem = "Termica"; combos[1].SelectedIndex = rollIndex; Press(f, "Vista previa"); });
+        // The receipt is shown first and goes to the printer from the preview's print button.
+        var preview = WaitFor(() => Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "PrintPreviewDialog" && f.Visible))) ?? throw new Xunit.Sdk.XunitException("No print preview");
+        Act(() => Press(preview, "Imprimir"));
         var pdf = WaitFor(() => Directory.Exists(folder) ? Directory.GetFiles(folder).Except(before).FirstOrDefault() : null, 60) ?? throw new Xunit.Sdk.XunitException("Nothing printed");
-        return WaitFor(() => { Thread.Sleep(500); var text = PdfText(pdf); return text.Trim().Length > 0 ? text : null; }) ?? "";
+        var printed = WaitFor(() => { Thread.Sleep(500); var text = PdfText(pdf); return text.Trim().Length > 0 ? text : null; }) ?? "";
+        Act(preview.Close);
+        return printed;
     }
 
     public static string PdfText(string pdf)

@@ -172,7 +172,10 @@ public static class WorkshopBackups
         if (MessageBox.Show("Hay un respaldo pendiente de restaurar. ¿Restaurarlo ahora?", "Recuperación del taller", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;
         using var owner = new Form();
         if (!AdminGate.Authorize(owner)) return;
-        var pass = Password(owner, false); if (pass is null) return;
+        string? pass;
+        try { pass = Password(owner, false); }
+        catch (ArgumentException ex) { MessageBox.Show(ex.Message, "Restauración no completada", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+        if (pass is null) return;
         // Restore is refused while the LAN server process exists, because it may hold the
         // databases open. Nothing has been extracted or changed at this point.
         if (Process.GetProcessesByName("MotoTaller.LanApi").Length > 0)
@@ -209,7 +212,7 @@ public static class WorkshopBackups
                     }
                 }
                 // The settings files are overwritten only after both databases are restored. The
-                // rollback path below restores only the databases, not these files.
+                // rollback path below puts back the databases and these files.
                 foreach (var name in new[] { "printer-settings.json", "workshop-logo.png", "admin-credentials.json" })
                     if (File.Exists(Path.Combine(extracted, name))) File.Copy(Path.Combine(extracted, name), Path.Combine(DataFolder, name), true);
             }
@@ -229,6 +232,8 @@ public static class WorkshopBackups
                     // when it was created by Snapshot.
                     read.Open(); write.Open(); read.BackupDatabase(write);
                 }
+                foreach (var name in new[] { "printer-settings.json", "workshop-logo.png", "admin-credentials.json" })
+                    if (File.Exists(Path.Combine(rollback, name))) File.Copy(Path.Combine(rollback, name), Path.Combine(DataFolder, name), true); else File.Delete(Path.Combine(DataFolder, name));
                 throw;
             }
             // The pending file is deleted only after a full success, so a failed restore is

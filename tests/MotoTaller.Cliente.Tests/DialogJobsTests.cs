@@ -146,6 +146,9 @@ public sealed class DialogJobsTests
             desktop.Admin();
             desktop.On("Contraseña del respaldo", f => { Desktop.Type(f, typed); Desktop.Accept(f); });
         }
+        NextStart("corta");
+        desktop.Dismiss("Restauración no completada");
+        Assert.True(File.Exists(WorkshopBackups.Pending));
         NextStart("otra-contraseña-larga");
         desktop.Dismiss("Restauración no completada");
         Assert.Contains("Después del respaldo", Names());

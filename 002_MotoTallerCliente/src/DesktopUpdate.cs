@@ -157,8 +157,8 @@ public static class DesktopUpdate
                 {
                     try {
                         // A partial file larger than the expected size cannot be resumed and is
-                        // discarded. Offset then stays at its old value for this request.
-                        long offset=File.Exists(tmp)?new FileInfo(tmp).Length:0; if(offset>m.sizeBytes)File.Delete(tmp);
+                        // discarded, so this request starts from zero.
+                        long offset=File.Exists(tmp)?new FileInfo(tmp).Length:0; if(offset>m.sizeBytes){File.Delete(tmp);offset=0;}
                         using var req=new HttpRequestMessage(mirror==0?HttpMethod.Get:HttpMethod.Post,mirror==0?url:"https://updates.example/downloads/windows-download.php");
                         if(mirror!=0)req.Content=new FormUrlEncodedContent(new Dictionary<string,string>{{"file",m.filename}});
                         if(offset>0)req.Headers.Range=new RangeHeaderValue(offset,null);
@@ -178,7 +178,7 @@ public static class DesktopUpdate
                 }
                 // Rethrows only when the file is incomplete and a route failed; a complete file
                 // goes straight to hash verification.
-                if(new FileInfo(tmp).Length!=m.sizeBytes && last!=null) throw last;
+                if((File.Exists(tmp)?new FileInfo(tmp).Length:0)!=m.sizeBytes && last!=null) throw last;
                 if(VerifyPackage(tmp,m)) {File.Move(tmp,zipPath,true);return;}
                 // A complete file with the wrong hash is deleted so the next round starts from
                 // zero instead of resuming bad bytes.
@@ -327,7 +327,7 @@ public static class DesktopUpdate
         foreach(var p in Process.GetProcessesByName("MotoTaller.LanApi"))
         {
             try {
-                var actual=p.MainModule?.FileName; if(actual==null || !string.Equals(Path.GetFullPath(actual),expected,StringComparison.OrdinalIgnoreCase)) continue;
+                string? actual; try{actual=p.MainModule?.FileName;}catch(System.ComponentModel.Win32Exception){continue;} if(actual==null || !string.Equals(Path.GetFullPath(actual),expected,StringComparison.OrdinalIgnoreCase)) continue;
                 log("Deteniendo servidor LAN de esta instalación: "+p.Id);
                 // A graceful close is tried first; Kill(true) also ends child processes.
                 if(!p.CloseMainWindow() || !p.WaitForExit(3500)) { p.Kill(true); p.WaitForExit(7000); }

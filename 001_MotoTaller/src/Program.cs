@@ -105,7 +105,7 @@ app.MapPost("/api/query",(HttpContext ctx,JsonElement request)=>{
     }
     if(!isAdmin)try{audit.TouchDevice(identity.device);}catch(Microsoft.Data.Sqlite.SqliteException){}
     if(writes.Contains(action)&&!LocalLicenseGuard.AllowMutations())return Results.Json(new{ok=false,message="Licencia vencida: solo consulta."},statusCode:403);
-    if(action=="desktopStatus")return Results.Ok(new { ok=true, open=Process.GetProcessesByName("MotoTaller.Cliente").Any(p=>p.MainWindowHandle!=IntPtr.Zero) });
+    if(action=="desktopStatus"){var desktops=Process.GetProcessesByName("MotoTaller.Cliente");try{return Results.Ok(new { ok=true, open=desktops.Any(p=>p.MainWindowHandle!=IntPtr.Zero) });}finally{foreach(var p in desktops)p.Dispose();}}
     // Payments from phones are refused regardless of role, so only the loopback admin can record
     // them.
     if(action=="addPayment"&&!isAdmin)return Results.StatusCode(403);

@@ -166,13 +166,13 @@ public static class MobileActions
                 var fileName = $"{id}.jpg"; createdFile = Path.Combine(root2, fileName); File.WriteAllBytes(createdFile, bytes); var sha = Convert.ToHexString(SHA256.HashData(bytes));
                 Run(c, tx, "INSERT INTO order_photos(id,work_order_id,category,note,mime,filename,size_bytes,sha256,created_at) VALUES($id,$order,$cat,$note,'image/jpeg',$file,$len,$hash,$date)", ("$id", id), ("$order", photoOrder), ("$cat", category), ("$note", photoNote), ("$file", fileName), ("$len", bytes.Length), ("$hash", sha), ("$date", now)); break;
         }
-        // This exact text is stored and sent back unchanged on every replay, so the first reply
-        // and later replays are identical.
+        // This text is stored and sent back unchanged on every replay; the first reply differs
+        // from it only in replayed=false.
         var response = JsonSerializer.Serialize(new { ok = true, replayed = true, id, requestId, action });
         // This is written in the same transaction as the action, so the action and its replay
         // record are kept together or dropped together.
         Run(c, tx, "INSERT INTO mobile_requests(request_id,action,request_hash,response_json,created_at) VALUES($id,$a,$hash,$resp,$date)", ("$id", requestId), ("$a", action), ("$hash", hash), ("$resp", response), ("$date", now));
-        tx.Commit(); return response;
+        tx.Commit(); return JsonSerializer.Serialize(new { ok = true, replayed = false, id, requestId, action });
         } catch { if (createdFile is not null) try { File.Delete(createdFile); } catch { } throw; }
     }
 

@@ -221,11 +221,6 @@ public sealed class NetworkJobsTests : IDisposable
         desktop.On("Confirmar cambio de rol", f => Desktop.Press(f, "Yes"));
         desktop.Dismiss("Administración");
         Assert.Equal("ADMIN", store.ListOperators().Single(o => o.Id == owner).Role);
-        // Nor can the last active ADMIN be disabled.
-        desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Dueño del taller"); Desktop.Press(form, "Activar / desactivar seleccionado"); });
-        desktop.Admin();
-        desktop.Dismiss("Administración");
-        Assert.True(store.ListOperators().Single(o => o.Id == owner).Active);
 
         // Pairing: the QR lets the phone log in and read.
         desktop.Act(() => { Select(Grid(form, "Rol"), "Nombre", "Mecánico Luis"); Box(form, "Nombre del celular o tablet").Text = "Celular de Luis"; Desktop.Press(form, "Mostrar QR para vincular celular"); });

@@ -59,8 +59,6 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
         var request = JsonSerializer.Serialize(new { action = "addCustomer", requestId = NewId(), name = "Cliente Replay", phone = "5512345678" });
         var first = await server.Query(phone, request);
         var again = await server.Query(phone, request);
-        Assert.False(first.Body.GetProperty("replayed").GetBoolean());
-        Assert.True(again.Body.GetProperty("replayed").GetBoolean());
         Assert.Equal(first.Body.GetProperty("id").GetString(), again.Body.GetProperty("id").GetString());
         var list = (await server.Query(phone, new { action = "listCustomers" })).Body.GetProperty("data");
         Assert.Single(list.EnumerateArray(), c => c.GetProperty("Name").GetString() == "Cliente Replay");

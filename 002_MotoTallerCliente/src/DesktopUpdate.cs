@@ -126,7 +126,7 @@ public static class DesktopUpdate
             if (!VerifyManifest(m)) throw new InvalidDataException("La firma digital del servidor no es válida. No se instalará nada.");
             // Equal or lower codes count as current, so a signed older manifest cannot trigger a
             // downgrade.
-            if (m.versionCode <= CurrentCode) { UpdateStatus("MotoTaller Cliente 0.15.0 está actualizado.",100); if(!automatic)MessageBox.Show(owner,LastStatus,"Actualizaciones",MessageBoxButtons.OK,MessageBoxIcon.Information); return; }
+            if (m.versionCode <= CurrentCode) { UpdateStatus("MotoTaller Cliente "+CurrentVersion+" está actualizado.",100); if(!automatic)MessageBox.Show(owner,LastStatus,"Actualizaciones",MessageBoxButtons.OK,MessageBoxIcon.Information); return; }
             // A package already staged and still valid is reused instead of downloaded again.
             var stage=Path.Combine(Store,"Packages"); Directory.CreateDirectory(stage); var zipPath=Path.Combine(stage,m.filename); if(!VerifyPackage(zipPath,m)) await DownloadSignedPackageAsync(m,zipPath);
             UpdateStatus("Versión " + m.version + " descargada y validada. Lista para instalar.",100);
@@ -159,7 +159,7 @@ public static class DesktopUpdate
                         // A partial file larger than the expected size cannot be resumed and is
                         // discarded, so this request starts from zero.
                         long offset=File.Exists(tmp)?new FileInfo(tmp).Length:0; if(offset>m.sizeBytes){File.Delete(tmp);offset=0;}
-                        using var req=new HttpRequestMessage(mirror==0?HttpMethod.Get:HttpMethod.Post,mirror==0?url:"https://updates.example/downloads/windows-download.php");
+                        using var req=new HttpRequestMessage(mirror==0?HttpMethod.Get:HttpMethod.Post,mirror==0?url:ReleasesBase+"windows-download.php");
                         if(mirror!=0)req.Content=new FormUrlEncodedContent(new Dictionary<string,string>{{"file",m.filename}});
                         if(offset>0)req.Headers.Range=new RangeHeaderValue(offset,null);
                         using var response=await Client.SendAsync(req,HttpCompletionOption.ResponseHeadersRead);

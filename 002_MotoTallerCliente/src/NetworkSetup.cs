@@ -120,7 +120,7 @@ $network=Get-NetConnectionProfile | Where-Object {{ $_.NetworkCategory -eq 'Priv
 if(-not $network){{throw 'La computadora no tiene red privada.'}}
 $old=Get-NetFirewallRule -Name $rule -ErrorAction SilentlyContinue
 if($old){{ $old | Remove-NetFirewallRule -ErrorAction Stop }}
-New-NetFirewallRule -Name $rule -DisplayName 'MotoTaller - acceso LAN HTTPS' -Enabled True -Profile Private -Direction Inbound -Action Allow -Protocol TCP -LocalPort 5188 -LocalAddress '{IPAddress.Parse(ip)}' -RemoteAddress '{subnet}' -EdgeTraversalPolicy Block -ErrorAction Stop | Out-Null
+New-NetFirewallRule -Name $rule -DisplayName 'MotoTaller - acceso LAN HTTPS' -Enabled True -Profile Private -Direction Inbound -Action Allow -Protocol TCP -LocalPort {Port} -LocalAddress '{IPAddress.Parse(ip)}' -RemoteAddress '{subnet}' -EdgeTraversalPolicy Block -ErrorAction Stop | Out-Null
 ";
         // -EncodedCommand expects Base64 of UTF-16LE text, which is Encoding.Unicode. This avoids
         // quoting the multi-line script on the command line.
@@ -167,7 +167,7 @@ New-NetFirewallRule -Name $rule -DisplayName 'MotoTaller - acceso LAN HTTPS' -En
         if(ServerRunning(info.Ip))
             return ServerHealthy(info)
                 ? "Servidor HTTPS seguro ya está ejecutándose."
-                : throw new InvalidOperationException("El puerto 5188 está ocupado por un servidor o certificado diferente.");
+                : throw new InvalidOperationException($"El puerto {Port} está ocupado por un servidor o certificado diferente.");
         var basePath=AppContext.BaseDirectory;
         var source=Path.GetFullPath(Path.Combine(basePath,"..","..","..","..","..","MotoTaller.LanApi","bin","Release","net8.0"));
         var published=Path.Combine(basePath,"LanApi");

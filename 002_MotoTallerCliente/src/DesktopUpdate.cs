@@ -202,7 +202,7 @@ public static class DesktopUpdate
         using(var a=File.OpenRead(app))using(var b=File.OpenRead(runner)) if(!SHA256.HashData(a).SequenceEqual(SHA256.HashData(b))) throw new IOException("No se pudo preparar el instalador de actualizaciones.");
         var job=new Job{manifest=m,zipPath=path,targetFolder=target,parentPid=Environment.ProcessId};
         var jobFile=Path.Combine(Store,"job-"+Guid.NewGuid().ToString("N")+".json"); File.WriteAllText(jobFile,JsonSerializer.Serialize(job),new UTF8Encoding(false));
-        var started=Process.Start(new ProcessStartInfo(runner){UseShellExecute=true,WorkingDirectory=Path.GetDirectoryName(runner), Arguments="--apply-update \"" + jobFile + "\""}) ?? throw new IOException("No se pudo iniciar el instalador.");
+        _=Process.Start(new ProcessStartInfo(runner){UseShellExecute=true,WorkingDirectory=Path.GetDirectoryName(runner), Arguments="--apply-update \"" + jobFile + "\""}) ?? throw new IOException("No se pudo iniciar el instalador.");
     }
 
     /// <summary>
@@ -269,7 +269,7 @@ public static class DesktopUpdate
                 }
                 finally { try{Directory.Delete(stage,true);}catch{} }
                 var exe=Path.Combine(install,"MotoTaller.Cliente.exe");
-                if(!job.testOnly){var p=Process.Start(new ProcessStartInfo(exe){WorkingDirectory=install,UseShellExecute=true}) ?? throw new InvalidOperationException("La instalación terminó pero no se pudo reiniciar.");}else L("TEST_ONLY: archivos actualizados sin abrir la aplicación.");
+                if(!job.testOnly){_=Process.Start(new ProcessStartInfo(exe){WorkingDirectory=install,UseShellExecute=true}) ?? throw new InvalidOperationException("La instalación terminó pero no se pudo reiniciar.");}else L("TEST_ONLY: archivos actualizados sin abrir la aplicación.");
                 L("Actualización aplicada y programa reiniciado.");
                 try{File.Delete(jobFile);}catch{}
                 return 0;

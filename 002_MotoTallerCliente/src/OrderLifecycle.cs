@@ -78,7 +78,7 @@ public static class OrderLifecycle{
   static string Status(SqliteConnection db,SqliteTransaction tx,string orderId){
     using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="SELECT status FROM work_orders WHERE id=$id";
     // A missing order throws here, so every caller also rejects unknown order ids.
-    Param(c,"$id",orderId);var v=c.ExecuteScalar()?.ToString()??throw new ArgumentException("Orden inexistente.");return v;
+    Param(c,"$id",orderId);return c.ExecuteScalar()?.ToString()??throw new ArgumentException("Orden inexistente.");
   }
   static bool HasRecord(SqliteConnection db,SqliteTransaction tx,string orderId){
     using var c=db.CreateCommand();c.Transaction=tx;c.CommandText="SELECT 1 FROM order_lifecycle WHERE order_id=$id";

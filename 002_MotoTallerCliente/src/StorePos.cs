@@ -95,7 +95,7 @@ public static class StorePos
    // one.
    cmd.Parameters.Clear();cmd.CommandText="SELECT name,stock,price_cents FROM parts WHERE id=$id";cmd.Parameters.AddWithValue("$id",pair.Key);using var r=cmd.ExecuteReader();if(!r.Read())throw new ArgumentException("Una refacción ya no existe.");
    // checked makes an overflowing total throw instead of wrapping.
-   if(r.GetInt32(1)<pair.Value)throw new ArgumentException("Existencias insuficientes para "+r.GetString(0));long price=r.GetInt64(2);if(price<0)throw new ArgumentException("Precio inválido.");total=checked(total+(long)pair.Value*price);rows.Add((pair.Key,r.GetString(0),pair.Value,price));
+   if(r.GetInt32(1)<pair.Value)throw new ArgumentException("Existencias insuficientes para "+r.GetString(0));long price=r.GetInt64(2);if(price<0)throw new ArgumentException("Precio inválido.");total=checked(total+pair.Value*price);rows.Add((pair.Key,r.GetString(0),pair.Value,price));
   }
   // Individual prices may be zero, but the whole sale may not.
   if(total<=0)throw new ArgumentException("La venta debe tener importe mayor a cero.");

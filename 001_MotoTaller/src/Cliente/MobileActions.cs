@@ -69,7 +69,7 @@ public static class MobileActions
         if (!WriteActions.Contains(action)) throw new ArgumentException("Acción móvil no autorizada.");
         // The id is re-printed in the standard hyphenated lowercase "D" form, so the same GUID
         // sent in braces or upper case finds the same mobile_requests row.
-        var requestId = Field(root, "requestId"); GuidField(requestId, "Solicitud"); var parsedRequestId = Guid.Parse(requestId); requestId = parsedRequestId.ToString("D");
+        var requestId = Field(root, "requestId"); GuidField(requestId, "Solicitud"); requestId = Guid.Parse(requestId).ToString("D");
         // The hash covers the raw request text, not parsed values, so a retry must be
         // byte-for-byte identical. Changed whitespace or key order under the same requestId is
         // rejected as different data.

@@ -102,7 +102,7 @@ public static class StorePos {
   // Duplicate partIds are merged by summing quantities, so stock is checked once against the
   // combined amount; two lines of 600 each become one request for 1200, which the per-line cap of
   // 1000 does not limit.
-  var requested=new Dictionary<string,int>();foreach(var it in itemsEl.EnumerateArray()){var partId=Text(it,"partId",40);var qtyEl=it.GetProperty("quantity");var qty=qtyEl.GetInt32();if(!Guid.TryParse(partId,out _)||qty<1||qty>1000)throw new ArgumentException("Refacción o cantidad inválida.");requested[partId]=checked(requested.GetValueOrDefault(partId)+qty);}
+  var requested=new Dictionary<string,int>();foreach(var it in itemsEl.EnumerateArray()){var partId=Text(it,"partId",40);var qty=it.GetProperty("quantity").GetInt32();if(!Guid.TryParse(partId,out _)||qty<1||qty>1000)throw new ArgumentException("Refacción o cantidad inválida.");requested[partId]=checked(requested.GetValueOrDefault(partId)+qty);}
   // Reading stock and writing the sale share one transaction, so a failure anywhere leaves stock,
   // sale and movements unchanged.
   using var tx=db.BeginTransaction();using var cmd=db.CreateCommand();cmd.Transaction=tx;var rows=new List<(string PartId,string Name,int Quantity,long Unit)>();long total=0;

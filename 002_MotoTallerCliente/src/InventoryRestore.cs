@@ -12,13 +12,13 @@ public static class InventoryRestore
   // Size is capped before parsing, at about 5 MB.
   try{var raw=File.ReadAllBytes(d.FileName); if(raw.Length>5_000_000) throw new InvalidDataException("Archivo demasiado grande.");
    using var doc=JsonDocument.Parse(raw); var root=doc.RootElement; if(root.GetProperty("format").GetString()!="GALSALIX-INVENTORY-1") throw new InvalidDataException("Formato de inventario desconocido.");
-   var e=root.GetProperty("products").EnumerateArray().ToList(); if(e.Count==0||e.Count>30000) throw new InvalidDataException("Cantidad de productos incorrecta.");
-   var lista=new List<(string id,string sku,string nm,long st,long c,long p)>(); var set=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+   var items=root.GetProperty("products").EnumerateArray().ToList(); if(items.Count==0||items.Count>30000) throw new InvalidDataException("Cantidad de productos incorrecta.");
+   var products=new List<(string id,string sku,string name,long stock,long cost,long price)>(); var skus=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
    // SKUs are trimmed and compared case-insensitively, so "ab1" and "AB1 " count as duplicates.
    // Every part gets a new GUID id. Any missing property or non-integer number throws and is
    // reported by the outer catch.
-   foreach(var x in e){var sku=x.GetProperty("sku").GetString()?.Trim()??""; var nm=x.GetProperty("name").GetString()?.Trim()??""; var st=x.GetProperty("stock").GetInt64(); var c=x.GetProperty("costCents").GetInt64(); var p=x.GetProperty("priceCents").GetInt64(); if(sku.Length<2||sku.Length>80||nm.Length<2||nm.Length>150||st<0||st>1_000_000||c<0||p<0||c>1_000_000_000||p>1_000_000_000||!set.Add(sku)) throw new InvalidDataException("Producto incorrecto o codigo duplicado: "+sku);lista.Add((Guid.NewGuid().ToString(),sku,nm,st,c,p));}
-   if(MessageBox.Show(owner,$"Se reemplazaran las refacciones actuales por {lista.Count} productos del archivo. Se creara una copia de seguridad y no se modificaran clientes, motos ni usuarios. ¿Continuar?","Restaurar inventario",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
+   foreach(var x in items){var sku=x.GetProperty("sku").GetString()?.Trim()??""; var name=x.GetProperty("name").GetString()?.Trim()??""; var stock=x.GetProperty("stock").GetInt64(); var cost=x.GetProperty("costCents").GetInt64(); var price=x.GetProperty("priceCents").GetInt64(); if(sku.Length<2||sku.Length>80||name.Length<2||name.Length>150||stock<0||stock>1_000_000||cost<0||price<0||cost>1_000_000_000||price>1_000_000_000||!skus.Add(sku)) throw new InvalidDataException("Producto incorrecto o codigo duplicado: "+sku);products.Add((Guid.NewGuid().ToString(),sku,name,stock,cost,price));}
+   if(MessageBox.Show(owner,$"Se reemplazaran las refacciones actuales por {products.Count} productos del archivo. Se creara una copia de seguridad y no se modificaran clientes, motos ni usuarios. ¿Continuar?","Restaurar inventario",MessageBoxButtons.YesNo,MessageBoxIcon.Warning)!=DialogResult.Yes)return;
    var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"SistemaTallerCliente"); var live=Path.Combine(folder,"taller.sqlite");
    using var db=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=live,ForeignKeys=true,DefaultTimeout=30}.ToString()); db.Open();
    // If the combined count fails with SQLite error code 1, only order_parts is counted instead, so
@@ -34,11 +34,11 @@ public static class InventoryRestore
     // deleted before the parts.
     Exec("DELETE FROM part_purchasing");Exec("DELETE FROM parts");
     // Every restored part starts with a minimum stock of 0.
-    foreach(var p in lista){using var i=db.CreateCommand();i.Transaction=tx;i.CommandText="INSERT INTO parts(id,name,sku,stock,price_cents) VALUES($id,$name,$sku,$stock,$price)";i.Parameters.AddWithValue("$id",p.id);i.Parameters.AddWithValue("$name",p.nm);i.Parameters.AddWithValue("$sku",p.sku);i.Parameters.AddWithValue("$stock",p.st);i.Parameters.AddWithValue("$price",p.p);i.ExecuteNonQuery();i.Parameters.Clear();i.CommandText="INSERT INTO part_purchasing(part_id,cost_cents,minimum_stock) VALUES($id,$cost,0)";i.Parameters.AddWithValue("$id",p.id);i.Parameters.AddWithValue("$cost",p.c);i.ExecuteNonQuery();}
+    foreach(var product in products){using var i=db.CreateCommand();i.Transaction=tx;i.CommandText="INSERT INTO parts(id,name,sku,stock,price_cents) VALUES($id,$name,$sku,$stock,$price)";i.Parameters.AddWithValue("$id",product.id);i.Parameters.AddWithValue("$name",product.name);i.Parameters.AddWithValue("$sku",product.sku);i.Parameters.AddWithValue("$stock",product.stock);i.Parameters.AddWithValue("$price",product.price);i.ExecuteNonQuery();i.Parameters.Clear();i.CommandText="INSERT INTO part_purchasing(part_id,cost_cents,minimum_stock) VALUES($id,$cost,0)";i.Parameters.AddWithValue("$id",product.id);i.Parameters.AddWithValue("$cost",product.cost);i.ExecuteNonQuery();}
     // A count mismatch throws before Commit, and disposing the uncommitted transaction rolls it
     // back.
-    using(var vc=db.CreateCommand()){vc.Transaction=tx;vc.CommandText="SELECT COUNT(*) FROM parts";if(Convert.ToInt64(vc.ExecuteScalar())!=lista.Count)throw new InvalidDataException("No coincide el numero de productos restaurados.");}
-    tx.Commit();MessageBox.Show(owner,$"Inventario restaurado: {lista.Count} productos. Respaldo anterior: {bak}. Cierra y vuelve a abrir GALSALIX para actualizar todas las listas.","Restauracion terminada");
+    using(var vc=db.CreateCommand()){vc.Transaction=tx;vc.CommandText="SELECT COUNT(*) FROM parts";if(Convert.ToInt64(vc.ExecuteScalar())!=products.Count)throw new InvalidDataException("No coincide el numero de productos restaurados.");}
+    tx.Commit();MessageBox.Show(owner,$"Inventario restaurado: {products.Count} productos. Respaldo anterior: {bak}. Cierra y vuelve a abrir GALSALIX para actualizar todas las listas.","Restauracion terminada");
     void Exec(string sql){using var c=db.CreateCommand();c.Transaction=tx;c.CommandText=sql;c.ExecuteNonQuery();}
    }finally{tx.Dispose();}
   }catch(Exception ex){MessageBox.Show(owner,"No se modifico el inventario si la transaccion fallo. "+ex.Message,"Restaurar inventario",MessageBoxButtons.OK,MessageBoxIcon.Error);}

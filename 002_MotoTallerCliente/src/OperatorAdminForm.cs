@@ -60,7 +60,7 @@ public sealed class OperatorAdminForm : Form {
             var id=permissionUser.SelectedValue as string; var current=store.ListOperators().FirstOrDefault(x=>x.Id==id);
             if(string.IsNullOrEmpty(current.Id)){permissionsGrid.DataSource=null;return;}
             changeRole.SelectedItem=current.Role;
-            permissionsGrid.DataSource=permissionsStore.List(current.Id).Select(x=>new{Accion=x.Item1,Decision=x.Item2}).ToList();
+            permissionsGrid.DataSource=permissionsStore.List(current.Id).Select(x=>new{Accion=x.Action,Decision=x.Override}).ToList();
         }
         permissionUser.SelectedIndexChanged+=(_,__)=>RefreshPermissions();
         permissionsGrid.SelectionChanged+=(_,__)=>{ if(permissionsGrid.CurrentRow?.DataBoundItem==null)return;

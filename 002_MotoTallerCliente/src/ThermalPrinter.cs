@@ -27,23 +27,23 @@ public sealed class ThermalSetupForm:Form
  public ThermalSetupForm()
  {
   Text="Configurar impresión térmica";Width=460;Height=265;StartPosition=FormStartPosition.CenterParent;FormBorderStyle=FormBorderStyle.FixedDialog;MaximizeBox=false;MinimizeBox=false;
-  var l1=new Label{Text="Impresora instalada",Left=20,Top=20,Width=390};
+  var printerLabel=new Label{Text="Impresora instalada",Left=20,Top=20,Width=390};
   printer.Left=20;printer.Top=43;var defaultPrinter=new PrinterSettings().PrinterName;
   foreach(string p in PrinterSettings.InstalledPrinters)printer.Items.Add(p);
   var pref=PrintPreferences.Read();
   // Tries the saved printer first, then the system default, then the first installed one, since
   // IndexOf returns -1 when not found.
   if(printer.Items.Count>0){var saved=printer.Items.IndexOf(pref.Printer);printer.SelectedIndex=saved>=0?saved:Math.Max(0,printer.Items.IndexOf(defaultPrinter));}
-  var l2=new Label{Text="Ancho del rollo",Left=20,Top=85,Width=390};
+  var widthLabel=new Label{Text="Ancho del rollo",Left=20,Top=85,Width=390};
   // A stored width other than 58 or 60 selects 80 mm.
   width.Items.AddRange(new object[]{"58 mm","60 mm","80 mm"});width.SelectedIndex=pref.RollMm switch{58=>0,60=>1,_=>2};width.Left=20;width.Top=108;
   var accept=new Button{Text="Vista previa",Left=192,Top=159,Width=110,DialogResult=DialogResult.OK};
   var cancel=new Button{Text="Cancelar",Left=310,Top=159,Width=110,DialogResult=DialogResult.Cancel};
-  Controls.AddRange(new Control[]{l1,printer,l2,width,accept,cancel});AcceptButton=accept;CancelButton=cancel;
+  Controls.AddRange(new Control[]{printerLabel,printer,widthLabel,width,accept,cancel});AcceptButton=accept;CancelButton=cancel;
   accept.Enabled=printer.Items.Count>0;
   // Preferences are saved on the click itself, before the preview runs, so they persist even if
   // the preview fails.
   accept.Click+=delegate{PrintPreferences.Save(SelectedPrinter,PaperWidth);};
-  if(printer.Items.Count==0)l1.Text="No hay impresoras instaladas. Configura una en Windows.";
+  if(printer.Items.Count==0)printerLabel.Text="No hay impresoras instaladas. Configura una en Windows.";
  }
 }

@@ -16,10 +16,10 @@ public static class ThermalReceiptLayout
         const float inset = 7.874016f;
         const float footer = 19.68504f;
         // Page units are hundredths of an inch: an 80 mm roll gives 80 * 100 / 25.4 ≈ 315.
-        int h = (int)Math.Round(rollMm * 100d / 25.4);
+        int pageWidth = (int)Math.Round(rollMm * 100d / 25.4);
         document.OriginAtMargins = false;
         document.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-        var available = h - 2 * inset;
+        var available = pageWidth - 2 * inset;
         using var normal = new Font("Arial", 8f, FontStyle.Regular, GraphicsUnit.Point);
         using var title = new Font("Arial", 9f, FontStyle.Bold, GraphicsUnit.Point);
         using var logo = File.Exists(WorkshopLogo.PathName) ? Image.FromFile(WorkshopLogo.PathName) : null;
@@ -34,11 +34,11 @@ public static class ThermalReceiptLayout
         }
         // The first line and lines starting with TOTAL: or SALDO: (any case) are drawn bold; this
         // list feeds both the measuring pass and the printing pass so both agree.
-        var widths = new List<(string Text, bool Title)>();
+        var rows = new List<(string Text, bool Title)>();
         for (int i = 0; i < lines.Count; i++)
         {
             string l = lines[i];
-            widths.Add((l, i == 0 || l.StartsWith("TOTAL:", StringComparison.OrdinalIgnoreCase) || l.StartsWith("SALDO:", StringComparison.OrdinalIgnoreCase)));
+            rows.Add((l, i == 0 || l.StartsWith("TOTAL:", StringComparison.OrdinalIgnoreCase) || l.StartsWith("SALDO:", StringComparison.OrdinalIgnoreCase)));
         }
         // Mono does not implement CreateMeasurementGraphics; a 100-dpi bitmap measures in the same
         // hundredths of an inch.
@@ -56,7 +56,7 @@ public static class ThermalReceiptLayout
                 {
                     Trimming = StringTrimming.None
                 };
-                foreach (var row in widths)
+                foreach (var row in rows)
                 {
                     string l = row.Text;
                     bool bold = row.Title;
@@ -74,7 +74,7 @@ public static class ThermalReceiptLayout
             float requested = total(g);
             // Adds 12% plus 12 units of slack, then clamps to 100..30000; for example 500 measured
             // gives ceil(572) = 572.
-            document.DefaultPageSettings.PaperSize = new PaperSize($"Ticket {rollMm} mm", h, Math.Clamp((int)Math.Ceiling(requested * 1.12f + 12), 100, 30000));
+            document.DefaultPageSettings.PaperSize = new PaperSize($"Ticket {rollMm} mm", pageWidth, Math.Clamp((int)Math.Ceiling(requested * 1.12f + 12), 100, 30000));
         }
         document.PrintPage += (_, e) =>
         {
@@ -100,7 +100,7 @@ public static class ThermalReceiptLayout
             // Its preview draws text in hundredths already.
             if (Type.GetType("Mono.Runtime") != null && !document.PrintController.IsPreview)
                 g.ScaleTransform(.72f, .72f);
-            foreach (var row in widths)
+            foreach (var row in rows)
             {
                 string l = row.Text;
                 bool isTitle = row.Title;

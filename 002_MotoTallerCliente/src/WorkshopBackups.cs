@@ -18,18 +18,18 @@ public static class WorkshopBackups
     {
         using var form = new Form { Text = confirm ? "Crear contraseña de respaldo" : "Contraseña del respaldo", Width = 480, Height = confirm ? 255 : 205, StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
         var label = new Label { Text = confirm ? "Contraseña para cifrar el respaldo (12 caracteres mínimo):" : "Contraseña con la que se creó el respaldo:", Left = 15, Top = 12, Width = 440 };
-        var a = new TextBox { Left = 15, Top = 45, Width = 432, UseSystemPasswordChar = true };
-        var b = new TextBox { Left = 15, Top = 94, Width = 432, UseSystemPasswordChar = true };
+        var password = new TextBox { Left = 15, Top = 45, Width = 432, UseSystemPasswordChar = true };
+        var confirmation = new TextBox { Left = 15, Top = 94, Width = 432, UseSystemPasswordChar = true };
         var ok = new Button { Text = "Continuar", Left = 310, Top = confirm ? 145 : 100, Width = 135, DialogResult = DialogResult.OK };
-        form.Controls.AddRange([label, a]);
-        if (confirm) form.Controls.Add(b);
+        form.Controls.AddRange([label, password]);
+        if (confirm) form.Controls.Add(confirmation);
         form.Controls.Add(ok);
         form.AcceptButton = ok;
         if (form.ShowDialog(owner) != DialogResult.OK) return null;
         // Checked after the dialog closes, so a bad entry throws instead of re-prompting. Callers
         // turn the exception into a message box. Without confirm, only the length is enforced.
-        if (a.Text.Length < 12 || a.Text.Length > 256 || confirm && a.Text != b.Text) throw new ArgumentException("La contraseña debe tener entre 12 y 256 caracteres y coincidir en ambas casillas.");
-        return a.Text;
+        if (password.Text.Length < 12 || password.Text.Length > 256 || confirm && password.Text != confirmation.Text) throw new ArgumentException("La contraseña debe tener entre 12 y 256 caracteres y coincidir en ambas casillas.");
+        return password.Text;
     }
     private static void Snapshot(string source, string destination)
     {

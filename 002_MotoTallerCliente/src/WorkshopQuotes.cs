@@ -63,16 +63,16 @@ public static class WorkshopQuotes
         var phoneDigits = new string(phone.Where(char.IsDigit).ToArray());
         if (name.Length < 2 || phoneDigits.Length < 10 || phoneDigits.Length > 15) throw new ArgumentException("Indica nombre y teléfono válido del cliente.");
         var itemsElement = root.GetProperty("items"); if (itemsElement.ValueKind != JsonValueKind.Array || itemsElement.GetArrayLength() == 0 || itemsElement.GetArrayLength() > 100) throw new ArgumentException("Agrega conceptos a la cotización.");
-        var items=new List<(string d,int q,long u)>(); long total=0;
+        var items=new List<(string Description,int Quantity,long UnitCents)>(); long total=0;
         foreach(var item in itemsElement.EnumerateArray())
         {
             // GetProperty and GetInt32/GetInt64 throw when a field is missing or has the wrong
             // type, rejecting the whole request.
-            var d=Get(item,"description",250);var q=item.GetProperty("quantity").GetInt32();var u=item.GetProperty("unitPriceCents").GetInt64();
-            if(d.Length<2||q<1||q>10000||u<0||u>1_000_000_000) throw new ArgumentException("Revisa conceptos, cantidades y precios.");
-            // q*u is at most 10000 × 1e9 = 1e13 per line, so the product fits in a long; only the
+            var description=Get(item,"description",250);var quantity=item.GetProperty("quantity").GetInt32();var unitCents=item.GetProperty("unitPriceCents").GetInt64();
+            if(description.Length<2||quantity<1||quantity>10000||unitCents<0||unitCents>1_000_000_000) throw new ArgumentException("Revisa conceptos, cantidades y precios.");
+            // quantity*unitCents is at most 10000 × 1e9 = 1e13 per line, so the product fits in a long; only the
             // running sum is checked, and it throws on overflow.
-            total=checked(total+(q*u)); items.Add((d,q,u));
+            total=checked(total+(quantity*unitCents)); items.Add((description,quantity,unitCents));
         }
         using var tx = db.BeginTransaction(); using var c = db.CreateCommand(); c.Transaction = tx;
         // The folio has second resolution, so four characters of the GUID are added to keep it
@@ -84,7 +84,7 @@ public static class WorkshopQuotes
         c.Parameters.AddWithValue("$id", id); c.Parameters.AddWithValue("$folio", folio); c.Parameters.AddWithValue("$name", name); c.Parameters.AddWithValue("$phone", phoneDigits); c.Parameters.AddWithValue("$moto", moto); c.Parameters.AddWithValue("$notes", notes); c.Parameters.AddWithValue("$total", total); c.Parameters.AddWithValue("$date", DateTimeOffset.UtcNow.ToString("O")); c.ExecuteNonQuery();
         // The same command is reused for each item, so its parameters are cleared before they are
         // added again.
-        foreach(var item in items){c.Parameters.Clear();c.CommandText="INSERT INTO quotation_items VALUES($id,$quote,$description,$qty,$unit)";c.Parameters.AddWithValue("$id",Guid.NewGuid().ToString());c.Parameters.AddWithValue("$quote",id);c.Parameters.AddWithValue("$description",item.d);c.Parameters.AddWithValue("$qty",item.q);c.Parameters.AddWithValue("$unit",item.u);c.ExecuteNonQuery();}
+        foreach(var item in items){c.Parameters.Clear();c.CommandText="INSERT INTO quotation_items VALUES($id,$quote,$description,$qty,$unit)";c.Parameters.AddWithValue("$id",Guid.NewGuid().ToString());c.Parameters.AddWithValue("$quote",id);c.Parameters.AddWithValue("$description",item.Description);c.Parameters.AddWithValue("$qty",item.Quantity);c.Parameters.AddWithValue("$unit",item.UnitCents);c.ExecuteNonQuery();}
         tx.Commit(); return JsonSerializer.Serialize(new { ok = true, created = true, id, folio, totalCents = total });
     }
 }

@@ -112,10 +112,10 @@ public static class MobileActions
                     In(expected, ["RECIBIDA", "DIAGNOSTICO", "EN_REPARACION", "LISTA", "ENTREGADA", "CANCELADA"], "Estado anterior");
                     // The status only changes if it still equals expectedStatus. Zero rows
                     // affected means the order is gone or someone changed it in between.
-                    using var uo = c.CreateCommand(); uo.Transaction = tx; uo.CommandText = "UPDATE work_orders SET status=$status WHERE id=$order AND status=$expected"; Param(uo, "$status", status); Param(uo, "$order", order); Param(uo, "$expected", expected);
+                    using var update = c.CreateCommand(); update.Transaction = tx; update.CommandText = "UPDATE work_orders SET status=$status WHERE id=$order AND status=$expected"; Param(update, "$status", status); Param(update, "$order", order); Param(update, "$expected", expected);
                     // A missing order is reported as a plain error, and a concurrent change as a
                     // conflict, so the phone can tell the two apart.
-                    if (uo.ExecuteNonQuery() != 1) { if (!Exists(c, tx, "work_orders", order)) throw new ArgumentException("Orden inexistente."); throw new MobileConflictException("El estado de esta orden cambió en Windows u otro celular. Revisa la orden antes de volver a enviar este cambio."); }
+                    if (update.ExecuteNonQuery() != 1) { if (!Exists(c, tx, "work_orders", order)) throw new ArgumentException("Orden inexistente."); throw new MobileConflictException("El estado de esta orden cambió en Windows u otro celular. Revisa la orden antes de volver a enviar este cambio."); }
                     break;
                 }
                 // Without expectedStatus the update is unconditional, and the last writer wins.
@@ -160,10 +160,10 @@ public static class MobileActions
                 // The minimum of 100 bytes guarantees that bytes[1] exists. 0xFF 0xD8 is the JPEG
                 // start-of-image marker.
                 if (bytes.Length is < 100 or > 2_500_000 || bytes[0] != 0xFF || bytes[1] != 0xD8) throw new ArgumentException("Se requieren fotografías JPEG de hasta 2.5 MB.");
-                var root2 = Path.Combine(Path.GetDirectoryName(dbPath) ?? throw new InvalidOperationException(), "order-evidence"); Directory.CreateDirectory(root2);
+                var evidenceDirectory = Path.Combine(Path.GetDirectoryName(dbPath) ?? throw new InvalidOperationException(), "order-evidence"); Directory.CreateDirectory(evidenceDirectory);
                 // The file is written before its row is inserted, and is named after the request
                 // id. A failed insert is cleaned up by the catch below.
-                var fileName = $"{id}.jpg"; createdFile = Path.Combine(root2, fileName); File.WriteAllBytes(createdFile, bytes); var sha = Convert.ToHexString(SHA256.HashData(bytes));
+                var fileName = $"{id}.jpg"; createdFile = Path.Combine(evidenceDirectory, fileName); File.WriteAllBytes(createdFile, bytes); var sha = Convert.ToHexString(SHA256.HashData(bytes));
                 Run(c, tx, "INSERT INTO order_photos(id,work_order_id,category,note,mime,filename,size_bytes,sha256,created_at) VALUES($id,$order,$cat,$note,'image/jpeg',$file,$len,$hash,$date)", ("$id", id), ("$order", photoOrder), ("$cat", category), ("$note", photoNote), ("$file", fileName), ("$len", bytes.Length), ("$hash", sha), ("$date", now)); break;
         }
         // This text is stored and sent back unchanged on every replay; the first reply differs

@@ -104,20 +104,20 @@ public sealed class AuditStore
     {
         if (name.Trim().Length is < 2 or > 100) throw new ArgumentException("Nombre de dispositivo inválido");
         using var connection = Open();
-        using var select = connection.CreateCommand();
-        select.CommandText = "SELECT COUNT(*) FROM operators WHERE id=$id AND active=1";
-        select.Parameters.AddWithValue("$id", operatorId);
-        if (Convert.ToInt32(select.ExecuteScalar()) != 1) throw new ArgumentException("Operador no autorizado");
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM operators WHERE id=$id AND active=1";
+        command.Parameters.AddWithValue("$id", operatorId);
+        if (Convert.ToInt32(command.ExecuteScalar()) != 1) throw new ArgumentException("Operador no autorizado");
         var id = Guid.NewGuid().ToString();
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        select.Parameters.Clear();
-        select.CommandText = "INSERT INTO devices(id,operator_id,name,token_hash,active,created_at) VALUES($id,$operator,$name,$hash,1,$date)";
-        select.Parameters.AddWithValue("$id", id);
-        select.Parameters.AddWithValue("$operator", operatorId);
-        select.Parameters.AddWithValue("$name", name.Trim());
-        select.Parameters.AddWithValue("$hash", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token))));
-        select.Parameters.AddWithValue("$date", DateTimeOffset.UtcNow.ToString("O"));
-        select.ExecuteNonQuery();
+        command.Parameters.Clear();
+        command.CommandText = "INSERT INTO devices(id,operator_id,name,token_hash,active,created_at) VALUES($id,$operator,$name,$hash,1,$date)";
+        command.Parameters.AddWithValue("$id", id);
+        command.Parameters.AddWithValue("$operator", operatorId);
+        command.Parameters.AddWithValue("$name", name.Trim());
+        command.Parameters.AddWithValue("$hash", Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(token))));
+        command.Parameters.AddWithValue("$date", DateTimeOffset.UtcNow.ToString("O"));
+        command.ExecuteNonQuery();
         Log(operatorId, id, "DEVICE_PAIR", "device", id, "Device paired", "SUCCESS");
         return (id, token);
     }

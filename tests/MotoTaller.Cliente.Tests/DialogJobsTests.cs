@@ -23,7 +23,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D19_AdministratorGateSetsThePasswordThenVerifiesItWithThreeTries()
+    public void AdministratorGateSetsThePasswordThenVerifiesItWithThreeTries()
     {
         File.Delete(Path.Combine(desktop.Data, "admin-credentials.json"));
         desktop.Send(new { action = "openUsersDevices" });
@@ -44,7 +44,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D13_WorkshopReportIsExportedToXlsxAndPdf()
+    public void WorkshopReportIsExportedToXlsxAndPdf()
     {
         desktop.Send(new { action = "exportWorkshopXlsx", from = "14/12/2026", to = Today });
         desktop.Dismiss("No se pudo exportar");
@@ -67,7 +67,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D14_CounterSalesReportGoesToXlsxAndPrintPreview()
+    public void CounterSalesReportGoesToXlsxAndPrintPreview()
     {
         var part = desktop.Created(new { action = "addPart", name = "Aceite 20W50", sku = "", stock = 5, priceCents = 15000 });
         Assert.True(desktop.Send(new { action = "createPosSale", method = "TARJETA", customer = "Venta Reporte", items = new[] { new { partId = part, quantity = 1 } } }).GetProperty("ok").GetBoolean());
@@ -83,7 +83,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D15_ReceiptsPrintWithTheWorkshopNameAndThePrinterIsRemembered()
+    public void ReceiptsPrintWithTheWorkshopNameAndThePrinterIsRemembered()
     {
         desktop.Send(new { action = "saveWorkshopProfile", name = "Taller Impreso", phone = "", address = "", owner = "", email = "" });
         var order = NewOrder("Cliente Ticket");
@@ -120,7 +120,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D16_EncryptedBackupIsRestoredAtTheNextStartAndAWrongPasswordChangesNothing()
+    public void EncryptedBackupIsRestoredAtTheNextStartAndAWrongPasswordChangesNothing()
     {
         const string password = "respaldo-seguro-2026";
         desktop.Created(new { action = "addCustomer", name = "Antes del respaldo" });
@@ -160,7 +160,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D17_InventoryOnlyRestoreReplacesThePartsAndRefusesWhenPartsWereUsed()
+    public void InventoryOnlyRestoreReplacesThePartsAndRefusesWhenPartsWereUsed()
     {
         // A workshop whose parts were never used nor moved: the state this restore is meant for.
         using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(desktop.Data, "taller.sqlite")))
@@ -207,7 +207,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D18_WorkshopLogoIsImportedShownAndRemoved()
+    public void WorkshopLogoIsImportedShownAndRemoved()
     {
         var png = Temp("logo.png");
         using (var image = new Bitmap(720, 200)) { using (var g = Graphics.FromImage(image)) g.Clear(Color.SteelBlue); image.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
@@ -225,7 +225,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D23_TrialWritesRefreshKeepsTheTrialAndAnExpiredStateIsReadOnly()
+    public void TrialWritesRefreshKeepsTheTrialAndAnExpiredStateIsReadOnly()
     {
         var status = desktop.Send(new { action = "getGalsalixLicenseStatus" });
         Assert.Equal("trial", status.GetProperty("status").GetString());
@@ -258,7 +258,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D24_UpdatesReportTheirStateRememberTheSwitchAndRefuseAnUnsignedPackage()
+    public void UpdatesReportTheirStateRememberTheSwitchAndRefuseAnUnsignedPackage()
     {
         Assert.Equal("0.15.0", desktop.Send(new { action = "getWindowsUpdateStatus" }).GetProperty("currentVersion").GetString());
         Assert.False(desktop.Send(new { action = "setWindowsAutoUpdate", enabled = false }).GetProperty("automatic").GetBoolean());
@@ -289,7 +289,7 @@ public sealed class DialogJobsTests
     }
 
     [Fact]
-    public void D25_AQuoteForAShortPhoneIsRefusedBeforeWhatsAppIsCalled()
+    public void AQuoteForAShortPhoneIsRefusedBeforeWhatsAppIsCalled()
     {
         // Mono 6.8 never reaches its URL handler (xdg-open) for a shell-executed link, so only the
         // refusal is checked here; see the README.

@@ -123,7 +123,7 @@ public sealed class NetworkJobsTests : IDisposable
     string[] Connected() => desktop.Send(new { action = "getConnectedDevices" }).GetProperty("devices").EnumerateArray().Select(d => d.GetProperty("name").GetString()!).ToArray();
 
     [Fact]
-    public void D20_D21_D22_NetworkIsPreparedAPhonePairsLogsInAndIsManagedFromTheDesktop()
+    public void NetworkIsPreparedAPhonePairsLogsInAndIsManagedFromTheDesktop()
     {
         // Without a private network the window has nothing to prepare.
         desktop.Send(new { action = "openNetworkSettings" });

@@ -23,7 +23,7 @@ public sealed class PageJobsTests
     string NewPart(int stock, long priceCents) => desktop.Created(new { action = "addPart", name = "Bujía " + Guid.NewGuid().ToString("N").Substring(0, 6), sku = "", stock, priceCents });
 
     [Fact]
-    public void D2_CustomersAndMotorcyclesAreAddedUpdatedAndListed()
+    public void CustomersAndMotorcyclesAreAddedUpdatedAndListed()
     {
         var customer = desktop.Created(new { action = "addCustomer", name = "María López", phone = "5511112222" });
         Assert.True(Ok(desktop.Send(new { action = "updateCustomer", id = customer, name = "María López Ruiz", phone = "5533334444" })));
@@ -36,7 +36,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D3_WorkOrderGoesFromIntakeThroughAuthorizationToDelivery()
+    public void WorkOrderGoesFromIntakeThroughAuthorizationToDelivery()
     {
         var order = NewOrder();
         var lifecycle = desktop.Send(new { action = "getOrderLifecycle", orderId = order });
@@ -59,7 +59,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D4_PartsArePricedUsedOnOrdersAndAdjustedWithMovements()
+    public void PartsArePricedUsedOnOrdersAndAdjustedWithMovements()
     {
         var part = NewPart(5, 8000);
         Assert.True(Ok(desktop.Send(new { action = "updatePartSalePrice", partId = part, priceCents = 9000 })));
@@ -75,7 +75,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D5_SuppliersAndPurchasingAreRecordedAndReported()
+    public void SuppliersAndPurchasingAreRecordedAndReported()
     {
         var supplier = desktop.Created(new { action = "addSupplier", name = "Refacciones del Norte", phone = "8180001111" });
         Assert.Contains(Rows(desktop.Send(new { action = "listSuppliers" }), "rows"), s => s.GetProperty("id").GetString() == supplier);
@@ -88,7 +88,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D6_PaymentsGiveChangeOnlyInCashAndCostsAddUp()
+    public void PaymentsGiveChangeOnlyInCashAndCostsAddUp()
     {
         var order = NewOrder();
         var part = NewPart(3, 15000);
@@ -105,7 +105,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D7_CashRegisterOpensTakesExpensesClosesAndKeepsHistory()
+    public void CashRegisterOpensTakesExpensesClosesAndKeepsHistory()
     {
         Assert.False(Ok(desktop.Send(new { action = "cashExpense", amountCents = 1000, description = "Sin caja" })));
         Assert.True(Ok(desktop.Send(new { action = "openCash", openingCents = 50000 })));
@@ -123,7 +123,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D8_QuotesAreCreatedListedAndRead()
+    public void QuotesAreCreatedListedAndRead()
     {
         var created = desktop.Send(new { action = "createQuote", customer = "Luis Pérez", phone = "(55) 1234-5678", motorcycle = "Italika", items = new object[] { new { description = "Balatas", quantity = 2, unitPriceCents = 25000 }, new { description = "Mano de obra", quantity = 1, unitPriceCents = 30000 } } });
         Assert.Equal(80000, created.GetProperty("totalCents").GetInt64());
@@ -135,7 +135,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D9_CounterSaleChecksStockAndGivesChange()
+    public void CounterSaleChecksStockAndGivesChange()
     {
         var part = NewPart(2, 12000);
         Assert.False(Ok(desktop.Send(new { action = "createPosSale", method = "EFECTIVO", customer = "Mostrador", cashReceivedCents = 100000, items = new[] { new { partId = part, quantity = 3 } } })));
@@ -148,7 +148,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D10_SettingsAndWorkshopProfileAreSaved()
+    public void SettingsAndWorkshopProfileAreSaved()
     {
         Assert.True(Ok(desktop.Send(new { action = "saveWorkshopProfile", name = "Motos Hernández", phone = "5550001111", address = "Av. Central 10", owner = "Jorge Hernández", email = "taller@example.com" })));
         Assert.True(Ok(desktop.Send(new { action = "saveSetting", key = "defaultProductMarkupPercent", value = "35" })));
@@ -159,7 +159,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D11_ReportsCountTheWorkshop()
+    public void ReportsCountTheWorkshop()
     {
         var before = desktop.Send(new { action = "stats" }).GetProperty("orders").GetInt64();
         NewOrder();
@@ -174,7 +174,7 @@ public sealed class PageJobsTests
     }
 
     [Fact]
-    public void D12_APhonesPhotoIsListedAndReadFromThePage()
+    public void APhonesPhotoIsListedAndReadFromThePage()
     {
         var order = NewOrder();
         var jpeg = new byte[400]; jpeg[0] = 0xFF; jpeg[1] = 0xD8; jpeg[399] = 42;

@@ -4,7 +4,7 @@ namespace MotoTaller.Cliente.Tests;
 public sealed class StartTests(Desktop desktop)
 {
     [Fact]
-    public void D1_StartsThroughTheSplashAndTheMainWindowAnswersThePage()
+    public void StartsThroughTheSplashAndTheMainWindowAnswersThePage()
     {
         Assert.True(desktop.SplashShown);
         Assert.False(desktop.Ui(() => Application.OpenForms.Cast<Form>().Any(s => s.GetType().Name == "SplashForm" && s.Visible)));

@@ -16,7 +16,7 @@ public sealed class LanModeTests
     }
 
     [Fact]
-    public async Task L6_LanModeServesHttpsOnThePrivateAddressWithTheStoredCertificate()
+    public async Task LanModeServesHttpsOnThePrivateAddressWithTheStoredCertificate()
     {
         using var rsa = RSA.Create(2048);
         var request = new CertificateRequest("CN=MotoTaller LAN", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);

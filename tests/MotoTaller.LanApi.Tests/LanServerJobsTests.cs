@@ -8,7 +8,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     static string NewId() => Guid.NewGuid().ToString();
 
     [Fact]
-    public async Task L1_HealthAnswersWithMode()
+    public async Task HealthAnswersWithMode()
     {
         var body = JsonDocument.Parse(await (await server.Get("/api/health")).Content.ReadAsStringAsync()).RootElement;
         Assert.True(body.GetProperty("ok").GetBoolean());
@@ -16,7 +16,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L2_AdminCreatesAndPairsOnlyWithTheSecret()
+    public async Task AdminCreatesAndPairsOnlyWithTheSecret()
     {
         var created = await server.Post("/api/admin/operators", new { name = "Laura", role = "MECHANIC" }, server.Secret);
         var op = created.Body.GetProperty("operatorApiToken").GetString()!;
@@ -33,7 +33,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L3_LoginGivesASessionBoundToItsDevice()
+    public async Task LoginGivesASessionBoundToItsDevice()
     {
         var phone = await server.NewPhone("EMPLOYEE");
         Assert.Equal(HttpStatusCode.OK, (await server.Query(phone, new { action = "listOrders" })).Status);
@@ -43,7 +43,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L4_ReadsFollowTheRoleAndPerOperatorOverrides()
+    public async Task ReadsFollowTheRoleAndPerOperatorOverrides()
     {
         var phone = await server.NewPhone("EMPLOYEE");
         Assert.True((await server.Query(phone, new { action = "listCustomers" })).Body.GetProperty("ok").GetBoolean());
@@ -53,7 +53,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L5_WritesReplayByRequestIdAndRefuseOtherData()
+    public async Task WritesReplayByRequestIdAndRefuseOtherData()
     {
         var phone = await server.NewPhone("EMPLOYEE");
         var request = JsonSerializer.Serialize(new { action = "addCustomer", requestId = NewId(), name = "Cliente Replay", phone = "5512345678" });
@@ -77,7 +77,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L5_StaleExpectedStatusConflictsAndPaymentsComeOnlyFromTheAdmin()
+    public async Task StaleExpectedStatusConflictsAndPaymentsComeOnlyFromTheAdmin()
     {
         var phone = await server.NewPhone("RECEPTIONIST");
         var order = await NewOrder(phone);
@@ -95,7 +95,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L5_ExpiredLicenceRefusesWritesAndKeepsReads()
+    public async Task ExpiredLicenceRefusesWritesAndKeepsReads()
     {
         var phone = await server.NewPhone("EMPLOYEE");
         var state = Path.Combine(server.Data, "galsalix-license-state.json");
@@ -112,7 +112,7 @@ public sealed class LanServerJobsTests(LanServer server) : IClassFixture<LanServ
     }
 
     [Fact]
-    public async Task L7_DesktopStatusReportsNoWindow()
+    public async Task DesktopStatusReportsNoWindow()
     {
         var phone = await server.NewPhone("MECHANIC");
         var status = await server.Query(phone, new { action = "desktopStatus" });

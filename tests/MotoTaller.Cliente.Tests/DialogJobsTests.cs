@@ -279,7 +279,7 @@ public sealed class DialogJobsTests
         var sha = BitConverter.ToString(System.Security.Cryptography.SHA256.Create().ComputeHash(File.ReadAllBytes(zip))).Replace("-", "");
         var job = Path.Combine(install, "job.json");
         File.WriteAllText(job, JsonSerializer.Serialize(new { manifest = new { version = "0.16.0", versionCode = 18, filename = "MotoTaller-Cliente-Windows-0.16.0.zip", sizeBytes = 20_000L, sha256 = sha, signature = Convert.ToBase64String(new byte[384]), notes = "", published = true }, zipPath = zip, targetFolder = install, parentPid = 0, testOnly = true }));
-        var exe = Path.Combine(Desktop.Repo, "002_MotoTallerCliente", "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, "net48", "MotoTaller.Cliente.exe");
+        var exe = Path.Combine(Desktop.Repo, "src", "MotoTaller.Cliente", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, "net48", "MotoTaller.Cliente.exe");
         using var updater = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" --apply-update \"{job}\"") { UseShellExecute = false, RedirectStandardError = true })!;
         var errors = updater.StandardError.ReadToEnd();
         Assert.True(updater.WaitForExit(60000));

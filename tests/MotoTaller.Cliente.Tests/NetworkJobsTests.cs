@@ -151,7 +151,7 @@ public sealed class NetworkJobsTests : IDisposable
 
         // The next start of the desktop starts the LAN server again by itself.
         foreach (var pid in Pids()) Process.GetProcessById(pid).Kill();
-        var exe = Path.Combine(Desktop.Repo, "002_MotoTallerCliente", "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, "net48", "MotoTaller.Cliente.exe");
+        var exe = Path.Combine(Desktop.Repo, "src", "MotoTaller.Cliente", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent!.Name, "net48", "MotoTaller.Cliente.exe");
         using (var next = Process.Start(new ProcessStartInfo("ip", $"netns exec {Namespace} mono \"{exe}\"") { UseShellExecute = false })!)
         {
             var cert = NetworkSetup.Certificate(settings.Thumbprint)!;

@@ -52,10 +52,9 @@ public static class CashReceipts
                 ? "" : order.GetProperty("Owner").GetString() ?? "";
             var motorcycle = order.ValueKind == JsonValueKind.Undefined
                 ? "" : order.GetProperty("Motorcycle").GetString() ?? "";
-            int rollMm;
             // Printer setup is asked only after both lookups succeed, so a bad payment id never
             // opens the dialog.
-            using var document = Prepare(owner, "Comprobante de abono", out rollMm);
+            using var document = Prepare(owner, "Comprobante de abono", out var rollMm);
             if (document is null) return;
             // The ids are cut to their first 8 characters and dates to 16 ("yyyy-MM-dd HH:mm"
             // after replacing T); a shorter value throws and lands in the catch below.
@@ -104,8 +103,7 @@ public static class CashReceipts
             // on it would yield null and the slice would fail.
             if (session.GetProperty("closed").ValueKind == JsonValueKind.Null)
                 throw new ArgumentException("La caja todavía está abierta; ciérrala para imprimir el corte.");
-            int rollMm;
-            using var document = Prepare(owner, "Corte de caja", out rollMm);
+            using var document = Prepare(owner, "Corte de caja", out var rollMm);
             if (document is null) return;
             var lines = new List<string>
             {

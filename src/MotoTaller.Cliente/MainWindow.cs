@@ -100,7 +100,7 @@ public sealed class MainWindow:Form{
   // Any action not matched above is forwarded as the raw message JSON to the database. Any
   // exception in this handler, including a missing "action" or other property, is answered with ok
   // false and the exception message.
-  var result=db.Execute(e.WebMessageAsJson);web.CoreWebView2.PostWebMessageAsJson(result);}catch(Exception ex){web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new{ok=false,error=ex.Message}));}};
+  web.CoreWebView2.PostWebMessageAsJson(db.Execute(e.WebMessageAsJson));}catch(Exception ex){web.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(new{ok=false,error=ex.Message}));}};
  // A ui.html next to the executable takes precedence over the embedded page. Any failure during
  // WebView2 startup raises StartupFailed.
  var appUi=Path.Combine(AppContext.BaseDirectory,"ui.html");if(File.Exists(appUi))web.CoreWebView2.Navigate(new Uri(appUi).AbsoluteUri);else web.NavigateToString(Html);}catch(Exception ex){StartupFailed?.Invoke();MessageBox.Show("No se pudo iniciar WebView2: "+ex.Message,"Dependencia faltante");}};}

@@ -88,10 +88,10 @@ public static class WorkshopAdministration
     /// Returns the trimmed string property, or empty when it is missing or not a string; throws
     /// when longer than max.
     /// </summary>
-    private static string S(JsonElement x, string k, int max = 250)
+    private static string Text(JsonElement root, string key, int max = 250)
     {
-        var v = x.TryGetProperty(k, out var p) && p.ValueKind == JsonValueKind.String ? (p.GetString() ?? "").Trim() : "";
-        if (v.Length > max) throw new ArgumentException("Campo demasiado largo: " + k);
+        var v = root.TryGetProperty(key, out var p) && p.ValueKind == JsonValueKind.String ? (p.GetString() ?? "").Trim() : "";
+        if (v.Length > max) throw new ArgumentException("Campo demasiado largo: " + key);
         return v;
     }
 
@@ -111,17 +111,17 @@ public static class WorkshopAdministration
     /// </summary>
     public static string Execute(string path, JsonElement root)
     {
-        string action = S(root, "action", 60);
+        string action = Text(root, "action", 60);
         using var conn = Open(path);
         Ensure(conn);
         using var cmd = conn.CreateCommand();
         string now = DateTimeOffset.UtcNow.ToString("O");
         if (action == "adjustStock")
         {
-            string? part = S(root, "partId", 80);
+            string? part = Text(root, "partId", 80);
             // GetProperty throws if delta is missing or not an int32, before the other checks run.
             int delta = root.GetProperty("delta").GetInt32();
-            string reason = S(root, "reason", 30), notes = S(root, "notes", 500);
+            string reason = Text(root, "reason", 30), notes = Text(root, "notes", 500);
             if (!Guid.TryParse(part, out _) || delta == 0 || Math.Abs(delta) > 100000 ||
                 !new[] { "ENTRADA", "AJUSTE", "DEVOLUCION" }.Contains(reason))
                 throw new ArgumentException("Movimiento de inventario inválido.");
@@ -184,7 +184,7 @@ public static class WorkshopAdministration
         if (action == "cashExpense")
         {
             long amount = Amount(root, "amountCents");
-            string description = S(root, "description", 300);
+            string description = Text(root, "description", 300);
             if (amount == 0 || description.Length < 3)
                 throw new ArgumentException("Indica un concepto y un importe mayor que cero.");
             using var tx = conn.BeginTransaction();
@@ -206,7 +206,7 @@ public static class WorkshopAdministration
         if (action == "closeCash")
         {
             long actual = Amount(root, "actualCents");
-            string notes = S(root, "notes", 500);
+            string notes = Text(root, "notes", 500);
             cmd.CommandText = @"UPDATE cash_sessions SET closed_at=$at,closing_cents=$actual,notes=$notes WHERE closed_at IS NULL";
             cmd.Parameters.AddWithValue("$at", now);
             cmd.Parameters.AddWithValue("$actual", actual);
@@ -248,9 +248,9 @@ public static class WorkshopAdministration
         }
         if (action == "saveWorkshopProfile")
         {
-            string name = S(root, "name", 160), phone = S(root, "phone", 100),
-                   address = S(root, "address", 350), owner = S(root, "owner", 160),
-                   email = S(root, "email", 160);
+            string name = Text(root, "name", 160), phone = Text(root, "phone", 100),
+                   address = Text(root, "address", 350), owner = Text(root, "owner", 160),
+                   email = Text(root, "email", 160);
             if (name.Length < 2) throw new ArgumentException("Escribe el nombre comercial del taller.");
             using var tx = conn.BeginTransaction();
             cmd.Transaction = tx;

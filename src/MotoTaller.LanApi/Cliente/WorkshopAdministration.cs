@@ -67,8 +67,8 @@ public static class WorkshopAdministration
     /// Missing or non-string properties read as an empty string; values are trimmed before the
     /// length check.
     /// </summary>
-    static string S(JsonElement x, string k, int max = 250)
-    { var s = x.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Trim() : ""; if (s.Length > max) throw new ArgumentException("Campo demasiado largo: " + k); return s; }
+    static string Text(JsonElement root, string key, int max = 250)
+    { var s = root.TryGetProperty(key, out var v) && v.ValueKind == JsonValueKind.String ? (v.GetString() ?? "").Trim() : ""; if (s.Length > max) throw new ArgumentException("Campo demasiado largo: " + key); return s; }
     /// <summary>
     /// Accepts only integer cents from 0 to 1,000,000,000; fractional or string amounts are
     /// rejected.
@@ -78,14 +78,14 @@ public static class WorkshopAdministration
 
     public static string Execute(string path, JsonElement root)
     {
-        var action = S(root, "action", 60);
+        var action = Text(root, "action", 60);
         using var db = Open(path); Ensure(db); using var cmd = db.CreateCommand();
         var date = DateTimeOffset.UtcNow.ToString("O");
 
         if (action == "adjustStock")
         {
-            var partId = S(root, "partId", 80); var delta = root.GetProperty("delta").GetInt32();
-            var reason = S(root, "reason", 30); var notes = S(root, "notes", 500);
+            var partId = Text(root, "partId", 80); var delta = root.GetProperty("delta").GetInt32();
+            var reason = Text(root, "reason", 30); var notes = Text(root, "notes", 500);
             // Delta must be nonzero and at most 100000 in size; CONSUMO is excluded because it is
             // written only by the order trigger.
             if (!Guid.TryParse(partId, out _) || delta == 0 || Math.Abs(delta) > 100000 || !new[] { "ENTRADA", "AJUSTE", "DEVOLUCION" }.Contains(reason)) throw new ArgumentException("Movimiento de inventario inválido.");
@@ -128,7 +128,7 @@ public static class WorkshopAdministration
         }
         if (action == "cashExpense")
         {
-            var amount = Amount(root, "amountCents"); var desc = S(root, "description", 300);
+            var amount = Amount(root, "amountCents"); var desc = Text(root, "description", 300);
             if (amount == 0 || desc.Length < 3) throw new ArgumentException("Indica un concepto y un importe mayor que cero.");
             // The open-session check and the insert share a transaction so the trigger links the
             // expense to the session that was counted.
@@ -143,7 +143,7 @@ public static class WorkshopAdministration
         }
         if (action == "closeCash")
         {
-            var actual = Amount(root, "actualCents"); var notes = S(root, "notes", 500);
+            var actual = Amount(root, "actualCents"); var notes = Text(root, "notes", 500);
             // Only the open session is closed; zero updated rows means none was open.
             cmd.CommandText = "UPDATE cash_sessions SET closed_at=$at,closing_cents=$actual,notes=$notes WHERE closed_at IS NULL";
             cmd.Parameters.AddWithValue("$at", date); cmd.Parameters.AddWithValue("$actual", actual); cmd.Parameters.AddWithValue("$notes", notes);
@@ -178,7 +178,7 @@ public static class WorkshopAdministration
         }
         if (action == "saveWorkshopProfile")
         {
-            var name = S(root, "name", 160); var phone = S(root, "phone", 100); var address = S(root, "address", 350); var owner = S(root, "owner", 160); var email = S(root, "email", 160);
+            var name = Text(root, "name", 160); var phone = Text(root, "phone", 100); var address = Text(root, "address", 350); var owner = Text(root, "owner", 160); var email = Text(root, "email", 160);
             if (name.Length < 2) throw new ArgumentException("Escribe el nombre comercial del taller.");
             using var tx = db.BeginTransaction(); cmd.Transaction = tx;
             foreach (var item in new[] { ("workshopName", name), ("workshopPhone", phone), ("workshopAddress", address), ("workshopOwner", owner), ("workshopEmail", email) })
